@@ -1,0 +1,11 @@
+namespace Agilent.TMAdapters.Services.Data
+{
+	/// <summary>
+	/// Renamed data property name
+	/// </summary>
+	public enum DataNameRedirectionContext
+	{
+		FixedValue,
+		Column
+	}
+}

@@ -1,0 +1,9 @@
+namespace Agilent.TMAdapters.Services.Data
+{
+	public enum RequireAllFields
+	{
+		No,
+		Yes,
+		TableOnly
+	}
+}

@@ -1,0 +1,11 @@
+namespace Agilent.TMAdapters.Services.Station
+{
+	public enum SourceTypeEnum
+	{
+		TestConnectionState,
+		Transition,
+		Module,
+		Path,
+		DisconnectPath
+	}
+}
