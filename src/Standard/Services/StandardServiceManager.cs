@@ -311,6 +311,8 @@ namespace Agilent.TMDeveloper.ComponentModel
                 {
                     ResourceNameAdapter newService = new ResourceNameXmlFileAdapter();
                     (service as ResourceNameManager).Adapters.Add(newService, "XmlFileAdapter");
+                    ResourceNameAdapter newServiceCsv = new ResourceNameCsvFileAdapter();
+                    (service as ResourceNameManager).Adapters.Add(newServiceCsv, "CsvFileAdapter");
 
                 }
                 else if (service is ResultsManager)
