@@ -17,12 +17,24 @@ namespace Agilent.TMDeveloper.ComponentModel
     public class TmTraceSwitch : TraceSwitch
     {
         public static readonly TmTraceSwitch StationSwitch = new TmTraceSwitch("Station", "Station services");
+        public static readonly TmTraceSwitch DataSwitch = new TmTraceSwitch("Data", "Data services");
+
+        /// <summary>The most detailed information level.</summary>
+        public bool TraceInfo3
+        {
+            get { return TraceVerbose; }
+        }
 
         public TmTraceSwitch(string displayName, string description) : base(displayName, description) { }
     }
 
     public class TmTraceEntry
     {
+        public TmTraceEntry(object source, TmTraceSwitch traceSwitch, TmTraceLevel level, string format, params object[] args)
+            : this(source, traceSwitch, level, null, args == null || args.Length == 0 ? format : string.Format(format, args))
+        {
+        }
+
         public TmTraceEntry(object source, TmTraceSwitch traceSwitch, TmTraceLevel level, Exception exception, string message)
         {
             Source = source;

@@ -8,12 +8,10 @@ namespace Agilent.TMDeveloper.ComponentModel.Services.Data
     public abstract class ResourceNameAdapter : Component
     {
         private DataSet m_data;
-        internal string m_adapterName;
-
-        /// <summary>The key the adapter is held under in its manager, else its type name.</summary>
+        /// <summary>The adapter's site name, else its type name.</summary>
         public string AdapterName
         {
-            get { return m_adapterName ?? GetType().Name; }
+            get { return Site != null ? Site.Name : GetType().Name; }
         }
 
         /// <summary>The redirection data: loaded on first use and after a change, saved when set.</summary>

@@ -4,6 +4,7 @@ using System.Collections;
 using System.ComponentModel;
 using System.Data;
 using Agilent.TMDeveloper.ComponentModel.Connections;
+using Agilent.TMDeveloper.ComponentModel.Services;
 
 namespace Agilent.TMDeveloper.ComponentModel.Services.Data
 {
@@ -16,9 +17,9 @@ namespace Agilent.TMDeveloper.ComponentModel.Services.Data
         public const string ResourceNameColumn = "ResourceName";
         public const string RedirectedNameColumn = "RedirectedName";
 
-        private readonly ResourceNameAdapterCollection m_adapters = new ResourceNameAdapterCollection();
+        private readonly AdapterCollection<ResourceNameAdapter> m_adapters = new AdapterCollection<ResourceNameAdapter>();
 
-        public ResourceNameAdapterCollection Adapters
+        public AdapterCollection<ResourceNameAdapter> Adapters
         {
             get { return m_adapters; }
         }
