@@ -10,6 +10,7 @@ namespace Agilent.TMDeveloper.ComponentModel
         Warning,
         Status,
         Info,
+        Info3,
         Four,
         Verbose
     }
@@ -32,6 +33,16 @@ namespace Agilent.TMDeveloper.ComponentModel
     {
         public TmTraceEntry(object source, TmTraceSwitch traceSwitch, TmTraceLevel level, string format, params object[] args)
             : this(source, traceSwitch, level, null, args == null || args.Length == 0 ? format : string.Format(format, args))
+        {
+        }
+
+        public TmTraceEntry(object source, TmTraceSwitch traceSwitch, TmTraceLevel level, Exception exception)
+            : this(source, traceSwitch, level, exception, exception == null ? string.Empty : exception.Message)
+        {
+        }
+
+        public TmTraceEntry(object source, TmTraceSwitch traceSwitch, TmTraceLevel level, Exception exception, string format, params object[] args)
+            : this(source, traceSwitch, level, exception, args == null || args.Length == 0 ? format : string.Format(format, args))
         {
         }
 

@@ -60,7 +60,7 @@ namespace Agilent.TMAdapters.Services.Data
 		private bool m_persist = true;
 		private EmptyFieldHandling m_EmptyFieldHandling = EmptyFieldHandling.Error;
 		private RequireAllFields m_RequireAllFields = RequireAllFields.TableOnly;
-		private SaveFormat m_saveFormat = SaveFormat.Xml;
+		private SaveFormat m_saveFormat = SaveFormat.XML;
 		private DataSet m_catalog = null;
 
 		/// <summary>
@@ -394,9 +394,9 @@ namespace Agilent.TMAdapters.Services.Data
 		{
 			switch (this.SaveFormat)
 			{
-				case SaveFormat.Csv:
+				case SaveFormat.CSV:
 					return CalibrationDataFileSystemAdapter.s_extension_csv;
-				case SaveFormat.Xml:
+				case SaveFormat.XML:
 					return CalibrationDataFileSystemAdapter.s_extension_xml;
 				default:
 					return CalibrationDataFileSystemAdapter.s_extension_xml;
@@ -660,7 +660,7 @@ namespace Agilent.TMAdapters.Services.Data
         /// the object model being stored, while any object that supports serialization can 
         /// be stored in XML format.
         /// </summary>
-		[DefaultValue(SaveFormat.Xml)]
+		[DefaultValue(SaveFormat.XML)]
 		public SaveFormat SaveFormat
 		{
 			get { return this.m_saveFormat; }

@@ -383,9 +383,13 @@ namespace Agilent.TMAdapters.Services.Data
 
 			TypeConverter converter = TmTypeDescriptor.GetConverter(property);
 				
-			// Can't serialize null without converters.
+			// Can't serialize null without converters (a row still lists the column, as the reader needs every one).
 			if (value == null)
+			{
+				if (typeof(TmDataComponent.Row).IsAssignableFrom(property.ComponentType))
+					xwriter.WriteElementString(property.Name, string.Empty);
 				return;
+			}
 			// Can't serialize environmental conditions that are NaN
 			if (value is EnvironmentalCondition && (EnvironmentalCondition)value == EnvironmentalCondition.NaN)
 			{

@@ -1,0 +1,8 @@
+// Stand-in for the test executive's framework (not the maker's code): the framework's ParameterEvaluation
+// namespace, imported by the project's files; nothing in it is used.
+namespace Agilent.TMDeveloper.ComponentModel.ParameterEvaluation
+{
+    internal static class NamespaceDoc
+    {
+    }
+}
