@@ -1012,10 +1012,11 @@ namespace Agilent.TMAdapters.Services.Data
                             using (Stream file = assembly.GetManifestResourceStream(name))
                             {
                                 TmDataComponentSerializer serializer = GetSerializer(name, null, file);
+                                file.Position = 0; // GetSerializer read the start of the resource
                                 info = (DrivingDataHeaderInfo)serializer.ReadHeader(requestor, file, fullHeaders);
                                 if (info != null)
                                 {
-                                    info.SetAdapterFields(AdapterName, name, name);
+                                    info.SetAdapterFields(AdapterName, FileResourceIdentifier + name, name);
                                     infos.Add(info);
                                 }
                             }
@@ -1054,6 +1055,8 @@ namespace Agilent.TMAdapters.Services.Data
             TmDataComponent data = CreateDataInstance(requestor, dataType);
             if (path.StartsWith(FileResourceIdentifier))
             {
+                if (requestor == null)
+                    requestor = data; // by key: look in the data type's assemblies
                 path = path.Remove(0, FileResourceIdentifier.Length);
                 Stream fileStream = requestor.GetType().Assembly.GetManifestResourceStream(path);
                 Type envireZoneType = requestor.GetType();

@@ -25,7 +25,7 @@ namespace Agilent.TMDeveloper.ComponentModel.Services.Data
             table.Columns.Add("Expiration", typeof(DateTime));
             table.Columns.Add("Environment", typeof(EnvironmentalConditions));
             table.Columns.Add("UniqueIdentifier", typeof(Guid));
-            table.Columns.Add("ResourceKind", typeof(ResourceKind));
+            table.Columns.Add("ResourceKind", typeof(object));
             DataSet catalog = new DataSet("CalibrationDataCatalog");
             catalog.Tables.Add(table);
             return catalog;
