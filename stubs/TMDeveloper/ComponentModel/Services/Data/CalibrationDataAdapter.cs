@@ -9,11 +9,11 @@ namespace Agilent.TMDeveloper.ComponentModel.Services.Data
     {
         public abstract bool NeedsRefresh { get; }
 
-        protected abstract object GetData(object requestor, CalibrationDataRequest request);
+        protected internal abstract object GetData(object requestor, CalibrationDataRequest request);
 
         protected abstract object GetDataByKey(string adapterDataKey, Type calDataType);
 
-        protected abstract bool SetData(object requestor, object calibrationData, StorageFlags flags);
+        protected internal abstract bool SetData(object requestor, object calibrationData, StorageFlags flags);
 
         protected abstract void Refresh();
 

@@ -1,6 +1,7 @@
 // Stand-in for the test executive's framework (not the maker's code): the calibration data service.
 using System;
 using System.Data;
+using Agilent.TMDeveloper.ComponentModel.Exceptions;
 using Agilent.TMDeveloper.ComponentModel.Services;
 
 namespace Agilent.TMDeveloper.ComponentModel.Services.Data
@@ -13,6 +14,35 @@ namespace Agilent.TMDeveloper.ComponentModel.Services.Data
         public AdapterCollection<CalibrationDataAdapter> Adapters
         {
             get { return adapters; }
+        }
+
+        /// <summary>Fetches the best calibration through the first adapter that finds one.</summary>
+        public object GetData(object requestor, CalibrationDataRequest request)
+        {
+            DataComponentNotFoundException notFound = new DataComponentNotFoundException(Convert.ToString(request.SubjectOfCalibration), request);
+            foreach (CalibrationDataAdapter adapter in adapters)
+            {
+                try
+                {
+                    object data = adapter.GetData(requestor, request);
+                    if (data != null)
+                        return data;
+                }
+                catch (DataComponentNotFoundException e)
+                {
+                    notFound = e;
+                }
+            }
+            throw notFound;
+        }
+
+        /// <summary>Stores the calibration through the first adapter that takes it.</summary>
+        public bool SetData(object requestor, object calibrationData, StorageFlags flags)
+        {
+            foreach (CalibrationDataAdapter adapter in adapters)
+                if (adapter.SetData(requestor, calibrationData, flags))
+                    return true;
+            return false;
         }
 
         /// <summary>An empty catalog: one table with a column per catalogued header field.</summary>

@@ -22,11 +22,11 @@ namespace Agilent.TMDeveloper.ComponentModel.Services.Data
 
         protected abstract string EditorSelected { get; set; }
 
-        protected abstract object GetData(object requestor, string identifier, Type type);
+        protected internal abstract object GetData(object requestor, string identifier, Type type);
 
         protected abstract object GetDataByKey(string adapterDataKey, Type type);
 
-        protected abstract bool SetData(object requestor, string identifier, object data);
+        protected internal abstract bool SetData(object requestor, string identifier, object data);
 
         protected abstract void SetDataByKey(string adapterDataKey, object data);
 

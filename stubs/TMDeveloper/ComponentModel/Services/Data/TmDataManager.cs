@@ -1,5 +1,7 @@
 // Stand-in for the test executive's framework (not the maker's code): the driving and specification data service.
+using System;
 using System.Data;
+using Agilent.TMDeveloper.ComponentModel.Exceptions;
 
 namespace Agilent.TMDeveloper.ComponentModel.Services.Data
 {
@@ -11,6 +13,35 @@ namespace Agilent.TMDeveloper.ComponentModel.Services.Data
         public AdapterCollection<TmDataAdapter> Adapters
         {
             get { return adapters; }
+        }
+
+        /// <summary>Loads the data through the first adapter that finds it.</summary>
+        public object GetData(object requestor, string identifier, Type type)
+        {
+            DataComponentNotFoundException notFound = new DataComponentNotFoundException(identifier);
+            foreach (TmDataAdapter adapter in adapters)
+            {
+                try
+                {
+                    object data = adapter.GetData(requestor, identifier, type);
+                    if (data != null)
+                        return data;
+                }
+                catch (DataComponentNotFoundException e)
+                {
+                    notFound = e;
+                }
+            }
+            throw notFound;
+        }
+
+        /// <summary>Stores the data through the first adapter that takes it.</summary>
+        public bool SetData(object requestor, string identifier, object data)
+        {
+            foreach (TmDataAdapter adapter in adapters)
+                if (adapter.SetData(requestor, identifier, data))
+                    return true;
+            return false;
         }
 
         /// <summary>An empty catalog: one table with a column per catalogued header field.</summary>

@@ -1,0 +1,186 @@
+using System;
+using System.Collections;
+using System.ComponentModel;
+using System.IO;
+using System.Reflection;
+using Agilent.TMDeveloper.ComponentModel;
+using Agilent.TMDeveloper.ComponentModel.Data;
+using Agilent.TMDeveloper.ComponentModel.Services.Data;
+using Agilent.TMDeveloper.ComponentModel.Services.Runtime;
+using Agilent.TMDeveloper.ComponentModel.Services.Utility;
+
+namespace Agilent.TMAdapters.Example
+{
+    /// <summary>Driving data of a frequency sweep, as a test program would define it.</summary>
+    public class SweepData : DrivingData
+    {
+        public string Title { get; set; }
+        public double StartFreq { get; set; }
+
+        public new class Row : TmDataComponent.Row
+        {
+            public double Freq { get; set; }
+            public double Power { get; set; }
+        }
+    }
+
+    /// <summary>A gain calibration, as a test program would define it.</summary>
+    public class GainCal : CalibrationData
+    {
+        public double RefLevel { get; set; }
+
+        public new class Row : TmDataComponent.Row
+        {
+            public double Frequency { get; set; }
+            public double Gain { get; set; }
+        }
+    }
+
+    /// <summary>Plays the test executive: starts the StandardServiceManager and runs one job per command.</summary>
+    public static class Program
+    {
+        private const string Usage =
+@"usage: TMAdapters.Example.exe DATA_FOLDER COMMAND [ARGS]
+  results NAME=VALUE...              publish the results of one test and print the files written
+  driving load NAME                  load driving data NAME (SweepData) and print it
+  driving store NAME TITLE F:P...    store driving data NAME with rows of frequency F and power P
+  calibration store SOC LABEL REF F:G...   store a GainCal for SOC/LABEL
+  calibration fetch SOC LABEL        fetch the newest GainCal for SOC/LABEL
+  resolve KIND NAME                  resolve a resource name (KIND: ASSET, ConnectionObject, ...)
+  connect CONFIG MODULE STATE...     initialize a test on CONFIG, get MODULE, move it through the states
+  qa CONFIG                          print the QA report of a connection configuration
+  policies                           list the policies";
+
+        public static int Main(string[] args)
+        {
+            if (args.Length < 2)
+            {
+                Console.Error.WriteLine(Usage);
+                return 2;
+            }
+            CommonDirectories.TmDeveloperData = Path.GetFullPath(args[0]);
+            StandardServiceManager services = new StandardServiceManager();
+            try
+            {
+                switch (args[1])
+                {
+                    case "results": Results(services, args); break;
+                    case "driving": Driving(services, args); break;
+                    case "calibration": Calibration(services, args); break;
+                    case "resolve": Resolve(services, args); break;
+                    case "connect": Connect(services, args); break;
+                    case "qa": Qa(services, args); break;
+                    case "policies": Policies(services); break;
+                    default: Console.Error.WriteLine(Usage); return 2;
+                }
+                return 0;
+            }
+            catch (Exception e)
+            {
+                Console.Error.WriteLine(e.GetType().Name + ": " + e.Message);
+                return 1;
+            }
+        }
+
+        private static void Results(StandardServiceManager services, string[] args)
+        {
+            ResultsManager manager = (ResultsManager)((IServiceProvider)services).GetService(typeof(ResultsManager));
+            services.LoggingXmlFileAdapter.IsLogging = true;
+            ResultField root = new ResultField("TM", "");
+            ResultField sequence = root.Add(new ResultField("App1", "Application")).Add(new ResultField("Seq1", "Sequence"));
+            ResultField test = sequence.Add(new TmExecutableResultField("Test1", "Test", DateTime.Now));
+            for (int i = 2; i < args.Length; i++)
+            {
+                string[] pair = args[i].Split(new[] { '=' }, 2);
+                test.Add(new ResultField(pair[0], "", pair.Length > 1 ? pair[1] : ""));
+            }
+            manager.WriteTrace("Example", "Results", TmTraceLevel.Info, "publishing Test1", null, "App1.Seq1.Test1");
+            manager.Publish(root);
+            services.LoggingXmlFileAdapter.Dispose();
+
+            string folder = CommonDirectories.DecodeDirectoryName(services.ResultsXmlFileAdapter.Directory);
+            foreach (string file in Directory.GetFiles(folder))
+            {
+                Console.WriteLine("== " + file);
+                Console.WriteLine(File.ReadAllText(file));
+            }
+        }
+
+        private static void Driving(StandardServiceManager services, string[] args)
+        {
+            TmDataManager manager = (TmDataManager)((IServiceProvider)services).GetService(typeof(TmDataManager));
+            if (args[2] == "load")
+            {
+                Print(manager.GetData(null, args[3], typeof(SweepData)));
+                return;
+            }
+            SweepData data = new SweepData { Title = args[4] };
+            for (int i = 5; i < args.Length; i++)
+            {
+                string[] pair = args[i].Split(':');
+                SweepData.Row row = (SweepData.Row)data.AddRow();
+                row.Freq = double.Parse(pair[0]);
+                row.Power = double.Parse(pair[1]);
+            }
+            foreach (SweepData.Row first in data) { data.StartFreq = first.Freq; break; }
+            Console.WriteLine(manager.SetData(null, args[3], data) ? "stored " + args[3] : "not stored");
+        }
+
+        private static void Calibration(StandardServiceManager services, string[] args)
+        {
+            CalibrationDataManager manager = (CalibrationDataManager)((IServiceProvider)services).GetService(typeof(CalibrationDataManager));
+            if (args[2] == "fetch")
+            {
+                Print(manager.GetData(null, new CalibrationDataRequest(args[3], args[4], typeof(GainCal))));
+                return;
+            }
+            GainCal cal = new GainCal { SubjectOfCalibration = args[3], Label = args[4], TimeStamp = DateTime.Now, RefLevel = double.Parse(args[5]) };
+            for (int i = 6; i < args.Length; i++)
+            {
+                string[] pair = args[i].Split(':');
+                GainCal.Row row = (GainCal.Row)cal.AddRow();
+                row.Frequency = double.Parse(pair[0]);
+                row.Gain = double.Parse(pair[1]);
+            }
+            Console.WriteLine(manager.SetData(null, cal, StorageFlags.None) ? "stored in " + services.CalibrationDataFileSystemAdapter.Directory : "not stored");
+        }
+
+        private static void Resolve(StandardServiceManager services, string[] args)
+        {
+            ResourceNameManager manager = (ResourceNameManager)((IServiceProvider)services).GetService(typeof(ResourceNameManager));
+            ResourceKind kind = (ResourceKind)Enum.Parse(typeof(ResourceKind), args[2]);
+            Console.WriteLine(args[3] + " -> " + manager.Resolve(kind, null, args[3]));
+        }
+
+        private static void Connect(StandardServiceManager services, string[] args)
+        {
+            throw new NotImplementedException();
+        }
+
+        private static void Qa(StandardServiceManager services, string[] args)
+        {
+            throw new NotImplementedException();
+        }
+
+        private static void Policies(StandardServiceManager services)
+        {
+            foreach (PropertyDescriptor policy in services.GetAllPolicies())
+                Console.WriteLine(policy.DisplayName + " = " + policy.GetValue(null));
+        }
+
+        /// <summary>Prints a data component's public properties and its rows.</summary>
+        private static void Print(object data)
+        {
+            Console.WriteLine(data.GetType().Name);
+            foreach (PropertyInfo property in data.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly))
+                Console.WriteLine("  " + property.Name + " = " + property.GetValue(data, null));
+            foreach (object row in (IEnumerable)data)
+            {
+                Console.Write("  row:");
+                foreach (PropertyInfo property in row.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly))
+                    Console.Write(" " + property.Name + "=" + property.GetValue(row, null));
+                Console.WriteLine();
+            }
+        }
+    }
+}
