@@ -2968,7 +2968,7 @@ namespace Agilent.TMAdapters.Services.Station
                 return System.IO.Path.GetDirectoryName(configFileName.Remove(0, FileFileIdentifier.Length));
             }
 
-            return System.IO.Path.GetDirectoryName(configFileName);
+            return System.IO.Path.GetDirectoryName(CommonDirectories.DecodeDirectoryName(configFileName));
         }
 
         private string ReplaceResourceFileName(string fileName, string origResourceName)
@@ -3360,9 +3360,10 @@ namespace Agilent.TMAdapters.Services.Station
                     m_configurationFile = CommonDirectories.CheckPath(value, true);
                 }
 
-                if (!this.Site.DesignMode && !IsConfigEmbedded(m_configurationFile))
+                if (!this.Site.DesignMode && !IsConfigEmbedded(m_configurationFile) && m_configurationFile.IndexOf
+                    ("urn:Agilent.TMDeveloper.ComponentModel.Services.Station:Connection") == -1)
                 {
-                    FileStream s = File.Open(m_configurationFile, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
+                    FileStream s = File.Open(CommonDirectories.DecodeDirectoryName(m_configurationFile), FileMode.Open, FileAccess.ReadWrite, FileShare.None);
                     s.Close();
                 }
 
@@ -3499,7 +3500,7 @@ namespace Agilent.TMAdapters.Services.Station
                 validatingReader = new XmlValidatingReader(new XmlTextReader(CommonDirectories.DecodeDirectoryName(m_configurationFile)));
             }
 
-            validatingReader.XmlResolver = null;
+            // The validator keeps its XmlResolver: without one it does not look the schema up in Schemas.
             validatingReader.ValidationType = ValidationType.Schema;
             validatingReader.Schemas.Add(SchemaCollection);
             validatingReader.ValidationEventHandler += ValidationCallBack;
@@ -3777,7 +3778,7 @@ namespace Agilent.TMAdapters.Services.Station
                         validatingReader = new XmlValidatingReader(new XmlTextReader(childFile));
                     }
 
-                    validatingReader.XmlResolver = null;
+                    // The validator keeps its XmlResolver: without one it does not look the schema up in Schemas.
                     validatingReader.ValidationType = ValidationType.Schema;
                     validatingReader.Schemas.Add(SchemaCollection);
                     validatingReader.ValidationEventHandler += ValidationCallBack;
