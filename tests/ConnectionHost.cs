@@ -24,7 +24,7 @@ namespace Agilent.TMAdapters.Standard.Tests
             m_services.AddService(typeof(ITestEnvironmentService), Environment);
             m_services.AddService(typeof(IComponentService), new ComponentService(Created));
             AssetDescriptor unitUnderTest = new AssetDescriptor();
-            unitUnderTest.ManufacturerInformation.Model = "N9020A";
+            unitUnderTest.ManufacturerInformation = new ManufacturerInformation("Agilent", "N9020A", "US100");
             Environment.UnitUnderTest = unitUnderTest;
             m_container = new TmContainer(m_services);
             m_container.Add(Provider, "ConnectionProvider");

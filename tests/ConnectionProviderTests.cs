@@ -113,7 +113,7 @@ namespace Agilent.TMAdapters.Standard.Tests
             using (StationFolder("Station.xml"))
             using (ConnectionHost host = new ConnectionHost())
             {
-                ((AssetDescriptor)host.Environment.UnitUnderTest).ManufacturerInformation.Model = "E4440A";
+                ((AssetDescriptor)host.Environment.UnitUnderTest).ManufacturerInformation = new ManufacturerInformation("Agilent", "E4440A", "US200");
                 Test test = Initialized(host, "Station.xml");
 
                 Assert.Contains("E4440A", Module(host, test, "Attenuator").Filter);
@@ -127,8 +127,7 @@ namespace Agilent.TMAdapters.Standard.Tests
             using (ConnectionHost host = new ConnectionHost())
             {
                 AssetDescriptor source = new AssetDescriptor();
-                source.ManufacturerInformation.Model = "E4438C";
-                source.ManufacturerInformation.Serial = "MY123";
+                source.ManufacturerInformation = new ManufacturerInformation("Agilent", "E4438C", "MY123");
                 host.Assets.Add("SIG1", source);
                 Test test = Initialized(host, "Station.xml");
 

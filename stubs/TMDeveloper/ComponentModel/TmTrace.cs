@@ -1,7 +1,6 @@
 // Stand-in for the test executive's framework (not the maker's code): trace levels, the framework's trace switch and a trace record.
 using System;
 using System.Diagnostics;
-using System.Globalization;
 
 namespace Agilent.TMDeveloper.ComponentModel
 {
@@ -11,6 +10,7 @@ namespace Agilent.TMDeveloper.ComponentModel
         Warning,
         Status,
         Info,
+        Info3,
         Four,
         Verbose
     }
@@ -18,26 +18,29 @@ namespace Agilent.TMDeveloper.ComponentModel
     public class TmTraceSwitch : TraceSwitch
     {
         public static readonly TmTraceSwitch StationSwitch = new TmTraceSwitch("Station", "Station services");
+        public static readonly TmTraceSwitch DataSwitch = new TmTraceSwitch("Data", "Data services");
         public static readonly TmTraceSwitch ConnectionSwitch = new TmTraceSwitch("Connection", "Connection service");
-
-        public TmTraceSwitch(string displayName, string description) : base(displayName, description) { }
 
         /// <summary>Status messages (state changes) are traced from the Info level up.</summary>
         public bool TraceStatus
         {
             get { return TraceInfo; }
         }
+
+        /// <summary>The most detailed information level.</summary>
+        public bool TraceInfo3
+        {
+            get { return TraceVerbose; }
+        }
+
+        public TmTraceSwitch(string displayName, string description) : base(displayName, description) { }
     }
 
     public class TmTraceEntry
     {
-        public TmTraceEntry(object source, TmTraceSwitch traceSwitch, TmTraceLevel level, Exception exception, string message)
+        public TmTraceEntry(object source, TmTraceSwitch traceSwitch, TmTraceLevel level, string format, params object[] args)
+            : this(source, traceSwitch, level, null, args == null || args.Length == 0 ? format : string.Format(format, args))
         {
-            Source = source;
-            Switch = traceSwitch;
-            Level = level;
-            Exception = exception;
-            Message = message;
         }
 
         public TmTraceEntry(object source, TmTraceSwitch traceSwitch, TmTraceLevel level, Exception exception)
@@ -45,9 +48,18 @@ namespace Agilent.TMDeveloper.ComponentModel
         {
         }
 
-        public TmTraceEntry(object source, TmTraceSwitch traceSwitch, TmTraceLevel level, string format, params object[] args)
-            : this(source, traceSwitch, level, null, string.Format(CultureInfo.CurrentCulture, format, args))
+        public TmTraceEntry(object source, TmTraceSwitch traceSwitch, TmTraceLevel level, Exception exception, string format, params object[] args)
+            : this(source, traceSwitch, level, exception, args == null || args.Length == 0 ? format : string.Format(format, args))
         {
+        }
+
+        public TmTraceEntry(object source, TmTraceSwitch traceSwitch, TmTraceLevel level, Exception exception, string message)
+        {
+            Source = source;
+            Switch = traceSwitch;
+            Level = level;
+            Exception = exception;
+            Message = message;
         }
 
         public object Source { get; private set; }
