@@ -3,6 +3,7 @@ using System.ComponentModel;
 
 namespace Agilent.TMFramework.ComponentModel
 {
+    /// <summary>Base of the test executive's components.</summary>
     public class TmComponent : Component, ITmComponent
     {
         private string m_locator;
