@@ -1,4 +1,6 @@
-// Stand-in for the test executive's framework (not the maker's code): manufacturer, model and serial of an asset.
+// Stand-in for the test executive's framework (not the maker's code): manufacturer, model and serial of an asset, and its installed options.
+using System.Collections.Generic;
+
 namespace Agilent.TMDeveloper.ComponentModel
 {
     /// <summary>Immutable manufacturer/model/serial triple; ToString() is "Manufacturer,Model,Serial".</summary>
@@ -21,6 +23,14 @@ namespace Agilent.TMDeveloper.ComponentModel
         public string Model { get; private set; }
 
         public string Serial { get; private set; }
+
+        private readonly List<string> m_options = new List<string>();
+
+        /// <summary>The asset's installed options (e.g. "001").</summary>
+        public List<string> Options
+        {
+            get { return m_options; }
+        }
 
         public ManufacturerInformation SetManufacturer(string manufacturer)
         {

@@ -19,6 +19,13 @@ namespace Agilent.TMDeveloper.ComponentModel
     {
         public static readonly TmTraceSwitch StationSwitch = new TmTraceSwitch("Station", "Station services");
         public static readonly TmTraceSwitch DataSwitch = new TmTraceSwitch("Data", "Data services");
+        public static readonly TmTraceSwitch ConnectionSwitch = new TmTraceSwitch("Connection", "Connection service");
+
+        /// <summary>Status messages (state changes) are traced from the Info level up.</summary>
+        public bool TraceStatus
+        {
+            get { return TraceInfo; }
+        }
 
         /// <summary>The most detailed information level.</summary>
         public bool TraceInfo3
