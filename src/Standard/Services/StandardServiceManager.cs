@@ -11,6 +11,7 @@ using Agilent.TMDeveloper.ComponentModel.Services.Utility;
 using Agilent.TMAdapters.Services.Data;
 using Agilent.TMAdapters.Services.Runtime;
 using Agilent.TMAdapters.Services.Station;
+using Agilent.TMAdapters.Services.Station.Design;
 
 namespace Agilent.TMDeveloper.ComponentModel
 {
