@@ -7,6 +7,7 @@ using Agilent.TMComponents.Standard;
 using Agilent.TMDeveloper.ComponentModel;
 using Agilent.TMDeveloper.ComponentModel.Connections;
 using Agilent.TMFramework.ComponentModel;
+using Agilent.TMFramework.ComponentModel.Utility;
 
 namespace Agilent.TMAdapters.Standard.Tests
 {
@@ -52,8 +53,15 @@ namespace Agilent.TMAdapters.Standard.Tests
             return requestor;
         }
 
+        /// <summary>Makes the host's services the default ones, for requestors that have no site.</summary>
+        public void MakeDefault()
+        {
+            TmDefaultServiceProvider.Default = m_services;
+        }
+
         public void Dispose()
         {
+            TmDefaultServiceProvider.Default = null;
             m_container.Dispose();
         }
 
