@@ -159,6 +159,39 @@ namespace Agilent.TMAdapters.Standard.Tests
         }
 
         [Fact]
+        public void ADirectPromptWithoutAPromptIsRefused()
+        {
+            using (StationFolder("Station.xml"))
+            using (ConnectionHost host = new ConnectionHost())
+            {
+                Test test = Initialized(host, "Station.xml");
+
+                Exception error = Assert.Throws<ConnectionResourceAcquisitionException>(() => host.Service.Prompt(test, "Operator"));
+                Assert.Contains("Operator", error.Message);
+            }
+        }
+
+        [Fact]
+        public void ClearingForgetsTheConnectionsAndTheState()
+        {
+            using (StationFolder("Station.xml"))
+            using (ConnectionHost host = new ConnectionHost())
+            {
+                Test test = Initialized(host, "Station.xml");
+                ConnectionModule matrix = Module(host, test, "Matrix");
+                matrix.Connect("A1");
+                Module(host, test, "Fixture").Connect("B1");
+
+                host.Provider.ClearAllConnections();
+                host.Provider.ClearState();
+
+                Assert.Equal(ConnectionStatus.NotConnected, matrix.GetPath("A1").Status);
+                Assert.Null(matrix.ConnectedPath);
+                Assert.Equal(string.Empty, host.Provider.ConnectionStateStore.CurrentTestConnectionState);
+            }
+        }
+
+        [Fact]
         public void ARequestorNamesItsEmbeddedConfigurationForTheLocation()
         {
             using (ConnectionHost host = new ConnectionHost())
