@@ -1,13 +1,21 @@
 using System;
 using System.Collections;
 using System.ComponentModel;
+using System.ComponentModel.Design;
 using System.IO;
+using Path = System.IO.Path;
 using System.Reflection;
+using Agilent.TMAdapters.Services.Station;
+using Agilent.TMComponents.Standard;
 using Agilent.TMDeveloper.ComponentModel;
+using Agilent.TMDeveloper.ComponentModel.Connections;
 using Agilent.TMDeveloper.ComponentModel.Data;
 using Agilent.TMDeveloper.ComponentModel.Services.Data;
 using Agilent.TMDeveloper.ComponentModel.Services.Runtime;
 using Agilent.TMDeveloper.ComponentModel.Services.Utility;
+using Agilent.TMDeveloper.ComponentModel.Utility;
+using Agilent.TMFramework.ComponentModel;
+using Agilent.TMFramework.ComponentModel.Utility;
 
 namespace Agilent.TMAdapters.Example
 {
@@ -47,7 +55,7 @@ namespace Agilent.TMAdapters.Example
   calibration store SOC LABEL REF F:G...   store a GainCal for SOC/LABEL
   calibration fetch SOC LABEL        fetch the newest GainCal for SOC/LABEL
   resolve KIND NAME                  resolve a resource name (KIND: ASSET, ConnectionObject, ...)
-  connect CONFIG MODULE STATE...     initialize a test on CONFIG, get MODULE, move it through the states
+  connect CONFIG INITIAL STATE...    initialize a test on CONFIG in state INITIAL, then connect the paths of each STATE
   qa CONFIG                          print the QA report of a connection configuration
   policies                           list the policies";
 
@@ -142,7 +150,7 @@ namespace Agilent.TMAdapters.Example
                 row.Frequency = double.Parse(pair[0]);
                 row.Gain = double.Parse(pair[1]);
             }
-            Console.WriteLine(manager.SetData(null, cal, StorageFlags.None) ? "stored in " + services.CalibrationDataFileSystemAdapter.Directory : "not stored");
+            Console.WriteLine(manager.SetData(null, cal, StorageFlags.None) ? "stored in " + CommonDirectories.DecodeDirectoryName(services.CalibrationDataFileSystemAdapter.Directory) : "not stored");
         }
 
         private static void Resolve(StandardServiceManager services, string[] args)
@@ -154,18 +162,64 @@ namespace Agilent.TMAdapters.Example
 
         private static void Connect(StandardServiceManager services, string[] args)
         {
-            throw new NotImplementedException();
+            BaseConnectionProvider provider = Station(services, args[2]);
+            provider.StatusChanged += (sender, e) => Console.WriteLine(
+                "  " + (e.IsPath ? "path " : "state ") + e.ConnectionPathName + ": " + e.Status);
+            Test test = new Test { Locator = "TM:/Example" };
+            Console.WriteLine("initialize in " + args[3]);
+            ((IConnectionService)provider).Initialize(test, args[3]);
+            for (int i = 4; i < args.Length; i++)
+            {
+                Console.WriteLine("to " + args[i]);
+                foreach (State state in provider.GetStates(test, args[i]))
+                    foreach (string pathName in state.Paths)
+                        foreach (ConnectionModule configured in provider.GetModules(test))
+                        {
+                            ConnectionModule module = (ConnectionModule)((IConnectionService)provider)
+                                .GetConnection(test, configured.AcquisitionName, typeof(ConnectionModule));
+                            if (module.GetPath(pathName) != null)
+                                module.Connect(pathName);
+                        }
+            }
         }
 
         private static void Qa(StandardServiceManager services, string[] args)
         {
-            throw new NotImplementedException();
+            Console.WriteLine(new ConnectionQAComponent().GenerateReport(Station(services, args[2])).OuterXml);
+        }
+
+        /// <summary>The connection provider on the configuration, with the host's services it asks for.</summary>
+        private static BaseConnectionProvider Station(StandardServiceManager services, string configurationFile)
+        {
+            ServiceContainer host = new ServiceContainer();
+            host.AddService(typeof(IExpressionService), new ExpressionService());
+            host.AddService(typeof(ITestEnvironmentService), new TestEnvironmentService());
+            host.AddService(typeof(IAssetDescriptorService), new AssetDescriptorService());
+            host.AddService(typeof(IComponentService), new ComponentService());
+            TmDefaultServiceProvider.Default = host;
+            BaseConnectionProvider provider = services.BaseConnectionProvider;
+            new TmContainer(host).Add(provider, "ConnectionProvider");
+            provider.ConfigurationFile = Path.GetFullPath(configurationFile);
+            return provider;
+        }
+
+        /// <summary>Creates the state classes that a configuration names.</summary>
+        private sealed class ComponentService : IComponentService
+        {
+            public object CreateComponent(object requestor, Type componentType, IContainer container, string name)
+            {
+                return Activator.CreateInstance(componentType);
+            }
         }
 
         private static void Policies(StandardServiceManager services)
         {
             foreach (PropertyDescriptor policy in services.GetAllPolicies())
-                Console.WriteLine(policy.DisplayName + " = " + policy.GetValue(null));
+            {
+                PolicyKeyAttribute key = (PolicyKeyAttribute)policy.Attributes[typeof(PolicyKeyAttribute)];
+                DefaultValueAttribute value = (DefaultValueAttribute)policy.Attributes[typeof(DefaultValueAttribute)];
+                Console.WriteLine(key.Key + " (default " + (value == null ? "none" : value.Value) + ")");
+            }
         }
 
         /// <summary>Prints a data component's public properties and its rows.</summary>
