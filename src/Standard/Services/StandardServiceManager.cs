@@ -306,6 +306,8 @@ namespace Agilent.TMDeveloper.ComponentModel
                 {
                     DrivingDataFileSystemAdapter newService = new DrivingDataFileSystemAdapter();
                     (service as TmDataManager).Adapters.Add(newService, "FileSystemAdapter");
+                    StandardDrivingDataAdapter newServiceStandard = new StandardDrivingDataAdapter();
+                    (service as TmDataManager).Adapters.Add(newServiceStandard, "StandardDrivingDataAdapter");
                 }
                 else if (service is ResourceNameManager)
                 {

@@ -742,14 +742,14 @@ namespace Agilent.TMAdapters.Services.Data
                                         new TmTraceEntry(requestor, TmTraceSwitch.DataSwitch, TmTraceLevel.Verbose,
                                         AdapterName + " - driving data loaded into " + type + "."));
                 }
-                catch (TMF.TmException tme)
+                catch (TmException tme)
                 {
                     tme.AddContext(string.Format("error parsing driving data file '{0}' - ", filenameWithPath));
                     throw;
                 }
                 catch (Exception ex)
                 {
-                    throw new TMF.TmException(string.Format("error parsing driving data file '{0}' - ", filenameWithPath), ex);
+                    throw new TmException(string.Format("error parsing driving data file '{0}' - ", filenameWithPath), ex);
                 }
                 finally
                 {
@@ -771,14 +771,14 @@ namespace Agilent.TMAdapters.Services.Data
                                         new TmTraceEntry(requestor, TmTraceSwitch.DataSwitch, TmTraceLevel.Verbose,
                                         AdapterName + " - driving data loaded into " + type + "."));
                 }
-                catch (TMF.TmException tme)
+                catch (TmException tme)
                 {
                     tme.AddContext(string.Format("error parsing driving data file '{0}' - ", filenameWithPath));
                     throw;
                 }
                 catch (Exception ex)
                 {
-                    throw new TMF.TmException(string.Format("error parsing driving data file '{0}' - ", filenameWithPath), ex);
+                    throw new TmException(string.Format("error parsing driving data file '{0}' - ", filenameWithPath), ex);
                 }
                 finally
                 {
@@ -851,14 +851,14 @@ namespace Agilent.TMAdapters.Services.Data
                             {
                                 dd.StoreData((TmDataComponent)data);
                             }
-                            catch (TMF.TmException tme)
+                            catch (TmException tme)
                             {
                                 tme.AddContext(string.Format("error storing driving data file '{0}' - ", filenameWithPath));
                                 throw;
                             }
                             catch (Exception ex)
                             {
-                                throw new TMF.TmException(string.Format("error storing driving data file '{0}' - ", filenameWithPath), ex);
+                                throw new TmException(string.Format("error storing driving data file '{0}' - ", filenameWithPath), ex);
                             }
                             finally
                             {
@@ -885,14 +885,14 @@ namespace Agilent.TMAdapters.Services.Data
                             {
                                 dd.StoreData((TmDataComponent)data);
                             }
-                            catch (TMF.TmException tme)
+                            catch (TmException tme)
                             {
                                 tme.AddContext(string.Format("error storing driving data file '{0}' - ", filenameWithPath));
                                 throw;
                             }
                             catch (Exception ex)
                             {
-                                throw new TMF.TmException(string.Format("error storing driving data file '{0}' - ", filenameWithPath), ex);
+                                throw new TmException(string.Format("error storing driving data file '{0}' - ", filenameWithPath), ex);
                             }
                             finally
                             {
@@ -1041,7 +1041,7 @@ namespace Agilent.TMAdapters.Services.Data
                 return new LibraryManager.ValidationData(LibraryManager.ValidationDataStatus.Success, type.FullName,
                                                          AdapterName, adapterDataKey);
             }
-            catch (DataComponentSerializationException e)
+            catch (TmException e)
             {
                 return new LibraryManager.ValidationData(LibraryManager.ValidationDataStatus.Failure, type.FullName, AdapterName, adapterDataKey, new LibraryManager.ValidationDataInfo(e.Message));
             }
@@ -1242,6 +1242,8 @@ namespace Agilent.TMAdapters.Services.Data
                 {
                     tmp = SR.ReadLine();
 
+                    if (tmp == null)
+                        break;
                     if (tmp.StartsWith(DrivingDataCsv.DrivingDataSectionStart))
                     {
                         stillLooking = false;
@@ -1272,14 +1274,14 @@ namespace Agilent.TMAdapters.Services.Data
                     {
                         foundheader = dd.ReadHeader();
                     }
-                    catch (TMF.TmException tme)
+                    catch (TmException tme)
                     {
                         tme.AddContext(string.Format("error parsing header in driving data file '{0}' - ", fileName));
                         throw;
                     }
                     catch (Exception ex)
                     {
-                        throw new TMF.TmException(string.Format("error header in parsing driving data file '{0}' - ", fileName), ex);
+                        throw new TmException(string.Format("error header in parsing driving data file '{0}' - ", fileName), ex);
                     }
                     finally
                     {
@@ -1319,14 +1321,14 @@ namespace Agilent.TMAdapters.Services.Data
                     {
                         foundheader = dd.ReadHeader();
                     }
-                    catch (TMF.TmException tme)
+                    catch (TmException tme)
                     {
                         tme.AddContext(string.Format("error parsing header in driving data file '{0}' - ", fileName));
                         throw;
                     }
                     catch (Exception ex)
                     {
-                        throw new TMF.TmException(string.Format("error header in parsing driving data file '{0}' - ", fileName), ex);
+                        throw new TmException(string.Format("error header in parsing driving data file '{0}' - ", fileName), ex);
                     }
                     finally
                     {

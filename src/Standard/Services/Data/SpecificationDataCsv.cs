@@ -372,7 +372,7 @@ namespace Agilent.TMAdapters.Services.Data
 							          writeStr
 						          });
 				}
-				m_textWriter.WriteLine(FixedDataTableNameEnd);
+				m_textWriter.WriteLine(tablename.Equals("") ? FixedDataTableNameEnd : "End of " + tablename + " " + FixedDataTableName);
 				m_textWriter.WriteLine();
 			}
 
@@ -439,7 +439,7 @@ namespace Agilent.TMAdapters.Services.Data
 			            }
 			            WriteLine((string[]) propertyNames.ToArray(typeof (string)));
 			        }
-				m_textWriter.WriteLine(ColumnDataTableNameEnd);
+				m_textWriter.WriteLine(tablename.Equals("") ? ColumnDataTableNameEnd : "End of " + tablename + " " + ColumnDataTableName);
 				m_textWriter.WriteLine();
 			}
 
@@ -923,7 +923,7 @@ namespace Agilent.TMAdapters.Services.Data
 						}
 
 						// read the table row fields - check for an end field exists
-						if (m_csvReader.PopulatedFieldCount < columnCount && EmptyFieldHandling == EmptyFieldHandling.Strict)
+						if (m_csvReader.PopulatedFieldCount < columnCount && EmptyFieldHandling == EmptyFieldHandling.Error)
 						{
 							string errorFields = "";
 							for (int fieldIndex = 0; fieldIndex < m_csvReader.PopulatedFieldCount; fieldIndex++)
@@ -987,7 +987,7 @@ namespace Agilent.TMAdapters.Services.Data
 
 					var value = ConvertFromString(row[2].ToString(), pd);
 
-					if (value == null && EmptyFieldHandling == EmptyFieldHandling.Strict)
+					if (value == null && EmptyFieldHandling == EmptyFieldHandling.Error)
 					{
 						exceptionContext = string.Format(exceptionContext, lineNumber);
 						throw new TmException(exceptionContext + " - the fixed value name '" + row[1] + "' value '" + row[2] + "' doesn't match the data object fixed value type '" + pd.PropertyType + "'.");
@@ -1274,7 +1274,7 @@ namespace Agilent.TMAdapters.Services.Data
 							if (destinationColumn != null)
 							{
 								var value = ConvertFromString((string) sourceRow[item.ColumnName], destinationColumn);
-								if (value == null && EmptyFieldHandling == EmptyFieldHandling.Strict)
+								if (value == null && EmptyFieldHandling == EmptyFieldHandling.Error)
 								{
 									throw new TmException(string.Format(conversonError, lineNumber, item.ColumnName, sourceRow[item.ColumnName], destinationColumn.PropertyType));
 								}

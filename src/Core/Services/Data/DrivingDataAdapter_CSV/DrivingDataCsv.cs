@@ -192,7 +192,7 @@ namespace Agilent.TMAdapters.Services.Data {
                 string text = this.ConvertToString(val, pd);
                 this.WriteLine(new string[] { pd.Name, text });
             }
-            this.m_textWriter.WriteLine(FixedDataTableNameEnd);
+            this.m_textWriter.WriteLine(tablename.Equals("") ? FixedDataTableNameEnd : "End of " + tablename + " " + FixedDataTableName);
             this.m_textWriter.WriteLine();
         }
 
@@ -238,7 +238,7 @@ namespace Agilent.TMAdapters.Services.Data {
                 }
                 this.WriteLine((string[])fields.ToArray(typeof(string)));
             }
-            this.m_textWriter.WriteLine(ColumnDataTableNameEnd);
+            this.m_textWriter.WriteLine(tablename.Equals("") ? ColumnDataTableNameEnd : "End of " + tablename + " " + ColumnDataTableName);
             this.m_textWriter.WriteLine();
         }
 
