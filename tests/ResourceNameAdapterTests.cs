@@ -35,7 +35,7 @@ namespace Agilent.TMAdapters.Standard.Tests
         {
             using (TestFolder folder = new TestFolder())
             {
-                string file = Path.Combine(folder.File("ResourceName"), csv ? "names.csv" : "names.xml");
+                string file = System.IO.Path.Combine(folder.File("ResourceName"), csv ? "names.csv" : "names.xml");
                 DataSet data = new DataSet("Redirection");
                 DataTable table = new DataTable(ResourceNameManager.DataTableName);
                 ResourceNameManager.SetTableColumns(table);

@@ -10,6 +10,7 @@ namespace Agilent.TMDeveloper.ComponentModel
         Warning,
         Status,
         Info,
+        Info3,
         Four,
         Verbose
     }
@@ -18,6 +19,13 @@ namespace Agilent.TMDeveloper.ComponentModel
     {
         public static readonly TmTraceSwitch StationSwitch = new TmTraceSwitch("Station", "Station services");
         public static readonly TmTraceSwitch DataSwitch = new TmTraceSwitch("Data", "Data services");
+        public static readonly TmTraceSwitch ConnectionSwitch = new TmTraceSwitch("Connection", "Connection service");
+
+        /// <summary>Status messages (state changes) are traced from the Info level up.</summary>
+        public bool TraceStatus
+        {
+            get { return TraceInfo; }
+        }
 
         /// <summary>The most detailed information level.</summary>
         public bool TraceInfo3
@@ -32,6 +40,16 @@ namespace Agilent.TMDeveloper.ComponentModel
     {
         public TmTraceEntry(object source, TmTraceSwitch traceSwitch, TmTraceLevel level, string format, params object[] args)
             : this(source, traceSwitch, level, null, args == null || args.Length == 0 ? format : string.Format(format, args))
+        {
+        }
+
+        public TmTraceEntry(object source, TmTraceSwitch traceSwitch, TmTraceLevel level, Exception exception)
+            : this(source, traceSwitch, level, exception, exception == null ? string.Empty : exception.Message)
+        {
+        }
+
+        public TmTraceEntry(object source, TmTraceSwitch traceSwitch, TmTraceLevel level, Exception exception, string format, params object[] args)
+            : this(source, traceSwitch, level, exception, args == null || args.Length == 0 ? format : string.Format(format, args))
         {
         }
 

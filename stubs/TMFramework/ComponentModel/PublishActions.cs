@@ -4,6 +4,7 @@ namespace Agilent.TMFramework.ComponentModel
     public enum PublishActions
     {
         None,
-        Publish
+        Publish,
+        Ignore
     }
 }
