@@ -12,5 +12,17 @@ namespace Agilent.TMDeveloper.ComponentModel
             get { return m_manufacturerInformation; }
             set { m_manufacturerInformation = value; }
         }
+
+        /// <summary>The model, from the manufacturer information.</summary>
+        public string Model
+        {
+            get { return m_manufacturerInformation.Model; }
+        }
+
+        /// <summary>The installed options, from the manufacturer information.</summary>
+        public string[] Options
+        {
+            get { return m_manufacturerInformation.Options.ToArray(); }
+        }
     }
 }

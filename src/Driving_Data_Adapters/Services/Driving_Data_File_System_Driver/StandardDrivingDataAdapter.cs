@@ -865,7 +865,6 @@ namespace Agilent.TMAdapters.Services.Data
                                 // in case the driving data being stored fits in to a file that already has more stuff in it -
                                 // resize file to stream end position to avoid trailing information on a saved file.
                                 oStream.SetLength(oStream.Position);
-                                oStream.Close();
                             }
                         }
                     }
@@ -899,7 +898,6 @@ namespace Agilent.TMAdapters.Services.Data
                                 // in case the driving data being stored fits in to a file that already has more stuff in it -
                                 // resize file to stream end position to avoid trailing information on a saved file.
                                 oStream.SetLength(oStream.Position);
-                                oStream.Close();
                             }
                         }
                     }
