@@ -37,6 +37,7 @@ namespace Agilent.TMAdapters.Standard.Tests
 
             Assert.IsType<DrivingDataFileSystemAdapter>(data.Adapters["FileSystemAdapter"]);
             Assert.Same(data.Adapters["FileSystemAdapter"], services.DrivingDataFileSystemAdapter);
+            Assert.IsType<StandardDrivingDataAdapter>(data.Adapters["StandardDrivingDataAdapter"]);
 
             Assert.IsType<ResourceNameXmlFileAdapter>(names.Adapters["XmlFileAdapter"]);
             Assert.IsType<ResourceNameCsvFileAdapter>(names.Adapters["CsvFileAdapter"]);
