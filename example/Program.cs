@@ -5,6 +5,7 @@ using System.ComponentModel.Design;
 using System.IO;
 using Path = System.IO.Path;
 using System.Reflection;
+using Agilent.TMAdapters.Services.Data;
 using Agilent.TMAdapters.Services.Station;
 using Agilent.TMComponents.Standard;
 using Agilent.TMDeveloper.ComponentModel;
@@ -27,7 +28,10 @@ namespace Agilent.TMAdapters.Example
 
         public new class Row : TmDataComponent.Row
         {
+            [Parametric(ParametricKind.Independent)]
             public double Freq { get; set; }
+
+            [Parametric(ParametricKind.Dependent)]
             public double Power { get; set; }
         }
     }
@@ -67,6 +71,12 @@ namespace Agilent.TMAdapters.Example
                 return 2;
             }
             CommonDirectories.TmDeveloperData = Path.GetFullPath(args[0]);
+            ServiceContainer host = new ServiceContainer();
+            host.AddService(typeof(IExpressionService), new ExpressionService());
+            host.AddService(typeof(ITestEnvironmentService), new TestEnvironmentService());
+            host.AddService(typeof(IAssetDescriptorService), new AssetDescriptorService());
+            host.AddService(typeof(IComponentService), new ComponentService());
+            TmDefaultServiceProvider.Default = host;
             StandardServiceManager services = new StandardServiceManager();
             try
             {
@@ -117,9 +127,11 @@ namespace Agilent.TMAdapters.Example
         private static void Driving(StandardServiceManager services, string[] args)
         {
             TmDataManager manager = (TmDataManager)((IServiceProvider)services).GetService(typeof(TmDataManager));
+            ((StandardDrivingDataAdapter)manager.Adapters["StandardDrivingDataAdapter"]).Directories =
+                new[] { @"{TmDeveloperData}\StandardDrivingData" };
             if (args[2] == "load")
             {
-                Print(manager.GetData(null, args[3], typeof(SweepData)));
+                Print(manager.GetData(new Test { Locator = "TM:/Example" }, args[3], typeof(SweepData)));
                 return;
             }
             SweepData data = new SweepData { Title = args[4] };
@@ -188,17 +200,11 @@ namespace Agilent.TMAdapters.Example
             Console.WriteLine(new ConnectionQAComponent().GenerateReport(Station(services, args[2])).OuterXml);
         }
 
-        /// <summary>The connection provider on the configuration, with the host's services it asks for.</summary>
+        /// <summary>The connection provider on the configuration, sited among the host's services.</summary>
         private static BaseConnectionProvider Station(StandardServiceManager services, string configurationFile)
         {
-            ServiceContainer host = new ServiceContainer();
-            host.AddService(typeof(IExpressionService), new ExpressionService());
-            host.AddService(typeof(ITestEnvironmentService), new TestEnvironmentService());
-            host.AddService(typeof(IAssetDescriptorService), new AssetDescriptorService());
-            host.AddService(typeof(IComponentService), new ComponentService());
-            TmDefaultServiceProvider.Default = host;
             BaseConnectionProvider provider = services.BaseConnectionProvider;
-            new TmContainer(host).Add(provider, "ConnectionProvider");
+            new TmContainer(TmDefaultServiceProvider.Default).Add(provider, "ConnectionProvider");
             provider.ConfigurationFile = Path.GetFullPath(configurationFile);
             return provider;
         }
