@@ -742,14 +742,14 @@ namespace Agilent.TMAdapters.Services.Data
                                         new TmTraceEntry(requestor, TmTraceSwitch.DataSwitch, TmTraceLevel.Verbose,
                                         AdapterName + " - driving data loaded into " + type + "."));
                 }
-                catch (TmException tme)
+                catch (TMF.TmException tme)
                 {
                     tme.AddContext(string.Format("error parsing driving data file '{0}' - ", filenameWithPath));
                     throw;
                 }
                 catch (Exception ex)
                 {
-                    throw new TmException(string.Format("error parsing driving data file '{0}' - ", filenameWithPath), ex);
+                    throw new TMF.TmException(string.Format("error parsing driving data file '{0}' - ", filenameWithPath), ex);
                 }
                 finally
                 {
@@ -771,14 +771,14 @@ namespace Agilent.TMAdapters.Services.Data
                                         new TmTraceEntry(requestor, TmTraceSwitch.DataSwitch, TmTraceLevel.Verbose,
                                         AdapterName + " - driving data loaded into " + type + "."));
                 }
-                catch (TmException tme)
+                catch (TMF.TmException tme)
                 {
                     tme.AddContext(string.Format("error parsing driving data file '{0}' - ", filenameWithPath));
                     throw;
                 }
                 catch (Exception ex)
                 {
-                    throw new TmException(string.Format("error parsing driving data file '{0}' - ", filenameWithPath), ex);
+                    throw new TMF.TmException(string.Format("error parsing driving data file '{0}' - ", filenameWithPath), ex);
                 }
                 finally
                 {
@@ -851,14 +851,14 @@ namespace Agilent.TMAdapters.Services.Data
                             {
                                 dd.StoreData((TmDataComponent)data);
                             }
-                            catch (TmException tme)
+                            catch (TMF.TmException tme)
                             {
                                 tme.AddContext(string.Format("error storing driving data file '{0}' - ", filenameWithPath));
                                 throw;
                             }
                             catch (Exception ex)
                             {
-                                throw new TmException(string.Format("error storing driving data file '{0}' - ", filenameWithPath), ex);
+                                throw new TMF.TmException(string.Format("error storing driving data file '{0}' - ", filenameWithPath), ex);
                             }
                             finally
                             {
@@ -884,14 +884,14 @@ namespace Agilent.TMAdapters.Services.Data
                             {
                                 dd.StoreData((TmDataComponent)data);
                             }
-                            catch (TmException tme)
+                            catch (TMF.TmException tme)
                             {
                                 tme.AddContext(string.Format("error storing driving data file '{0}' - ", filenameWithPath));
                                 throw;
                             }
                             catch (Exception ex)
                             {
-                                throw new TmException(string.Format("error storing driving data file '{0}' - ", filenameWithPath), ex);
+                                throw new TMF.TmException(string.Format("error storing driving data file '{0}' - ", filenameWithPath), ex);
                             }
                             finally
                             {
@@ -1039,7 +1039,7 @@ namespace Agilent.TMAdapters.Services.Data
                 return new LibraryManager.ValidationData(LibraryManager.ValidationDataStatus.Success, type.FullName,
                                                          AdapterName, adapterDataKey);
             }
-            catch (TmException e)
+            catch (TMF.TmException e)
             {
                 return new LibraryManager.ValidationData(LibraryManager.ValidationDataStatus.Failure, type.FullName, AdapterName, adapterDataKey, new LibraryManager.ValidationDataInfo(e.Message));
             }
@@ -1272,14 +1272,14 @@ namespace Agilent.TMAdapters.Services.Data
                     {
                         foundheader = dd.ReadHeader();
                     }
-                    catch (TmException tme)
+                    catch (TMF.TmException tme)
                     {
                         tme.AddContext(string.Format("error parsing header in driving data file '{0}' - ", fileName));
                         throw;
                     }
                     catch (Exception ex)
                     {
-                        throw new TmException(string.Format("error header in parsing driving data file '{0}' - ", fileName), ex);
+                        throw new TMF.TmException(string.Format("error header in parsing driving data file '{0}' - ", fileName), ex);
                     }
                     finally
                     {
@@ -1319,14 +1319,14 @@ namespace Agilent.TMAdapters.Services.Data
                     {
                         foundheader = dd.ReadHeader();
                     }
-                    catch (TmException tme)
+                    catch (TMF.TmException tme)
                     {
                         tme.AddContext(string.Format("error parsing header in driving data file '{0}' - ", fileName));
                         throw;
                     }
                     catch (Exception ex)
                     {
-                        throw new TmException(string.Format("error header in parsing driving data file '{0}' - ", fileName), ex);
+                        throw new TMF.TmException(string.Format("error header in parsing driving data file '{0}' - ", fileName), ex);
                     }
                     finally
                     {

@@ -1,5 +1,6 @@
 // Stand-in for the test executive's framework (not the maker's code): an asset that the station doesn't define or can't hand out.
 using System;
+using Agilent.TMFramework.ComponentModel;
 
 namespace Agilent.TMDeveloper.ComponentModel.Exceptions
 {

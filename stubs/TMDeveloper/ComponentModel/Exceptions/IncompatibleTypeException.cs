@@ -1,5 +1,6 @@
 // Stand-in for the test executive's framework (not the maker's code): an object that is not of the requested type.
 using System;
+using Agilent.TMFramework.ComponentModel;
 
 namespace Agilent.TMDeveloper.ComponentModel.Exceptions
 {

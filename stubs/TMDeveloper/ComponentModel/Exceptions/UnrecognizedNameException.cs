@@ -1,5 +1,6 @@
 // Stand-in for the test executive's framework (not the maker's code): a name that is not recognised.
 using System;
+using Agilent.TMFramework.ComponentModel;
 
 namespace Agilent.TMDeveloper.ComponentModel.Exceptions
 {

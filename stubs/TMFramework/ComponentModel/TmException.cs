@@ -1,7 +1,7 @@
 // Stand-in for the test executive's framework (not the maker's code): the base of the framework's exceptions.
 using System;
 
-namespace Agilent.TMDeveloper.ComponentModel.Exceptions
+namespace Agilent.TMFramework.ComponentModel
 {
     public class TmException : ApplicationException
     {
