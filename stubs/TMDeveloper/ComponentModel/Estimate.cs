@@ -37,29 +37,11 @@ namespace Agilent.TMDeveloper.ComponentModel
                 double.Parse(parts[2], CultureInfo.InvariantCulture));
         }
 
-        public class EstimateConverter : TypeConverter
+        public class EstimateConverter : TextConverter<Estimate>
         {
-            public override bool CanConvertFrom(ITypeDescriptorContext context, Type sourceType)
+            protected override Estimate Parse(string text, CultureInfo culture)
             {
-                return sourceType == typeof(string) || base.CanConvertFrom(context, sourceType);
-            }
-
-            public override bool CanConvertTo(ITypeDescriptorContext context, Type destinationType)
-            {
-                return destinationType == typeof(string) || base.CanConvertTo(context, destinationType);
-            }
-
-            public override object ConvertFrom(ITypeDescriptorContext context, CultureInfo culture, object value)
-            {
-                string text = value as string;
-                return text != null ? Parse(text) : base.ConvertFrom(context, culture, value);
-            }
-
-            public override object ConvertTo(ITypeDescriptorContext context, CultureInfo culture, object value, Type destinationType)
-            {
-                if (destinationType == typeof(string) && value is Estimate)
-                    return value.ToString();
-                return base.ConvertTo(context, culture, value, destinationType);
+                return Estimate.Parse(text);
             }
         }
     }

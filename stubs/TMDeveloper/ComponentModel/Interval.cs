@@ -58,29 +58,11 @@ namespace Agilent.TMDeveloper.ComponentModel
                 s[0] == '[' ? BoundaryType.Closed : BoundaryType.Open, s[s.Length - 1] == ']' ? BoundaryType.Closed : BoundaryType.Open);
         }
 
-        public class IntervalConverter : TypeConverter
+        public class IntervalConverter : TextConverter<Interval>
         {
-            public override bool CanConvertFrom(ITypeDescriptorContext context, Type sourceType)
+            protected override Interval Parse(string text, CultureInfo culture)
             {
-                return sourceType == typeof(string) || base.CanConvertFrom(context, sourceType);
-            }
-
-            public override bool CanConvertTo(ITypeDescriptorContext context, Type destinationType)
-            {
-                return destinationType == typeof(string) || base.CanConvertTo(context, destinationType);
-            }
-
-            public override object ConvertFrom(ITypeDescriptorContext context, CultureInfo culture, object value)
-            {
-                string text = value as string;
-                return text != null ? Parse(text) : base.ConvertFrom(context, culture, value);
-            }
-
-            public override object ConvertTo(ITypeDescriptorContext context, CultureInfo culture, object value, Type destinationType)
-            {
-                if (destinationType == typeof(string) && value is Interval)
-                    return value.ToString();
-                return base.ConvertTo(context, culture, value, destinationType);
+                return Interval.Parse(text);
             }
         }
     }

@@ -2,6 +2,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using Agilent.TMDeveloper.ComponentModel.Exceptions;
 
 namespace Agilent.TMDeveloper.ComponentModel.Services
 {
@@ -30,6 +31,28 @@ namespace Agilent.TMDeveloper.ComponentModel.Services
         public T this[string key]
         {
             get { return m_adapters.Find(entry => entry.Key == key).Value; }
+        }
+
+        /// <summary>
+        /// The first answer, in order, that is not null; an adapter's not-found passes on to the next,
+        /// and the last not-found is thrown when no adapter answers.
+        /// </summary>
+        public object FirstFound(Func<T, object> get, DataComponentNotFoundException notFound)
+        {
+            foreach (KeyValuePair<string, T> entry in m_adapters)
+            {
+                try
+                {
+                    object found = get(entry.Value);
+                    if (found != null)
+                        return found;
+                }
+                catch (DataComponentNotFoundException e)
+                {
+                    notFound = e;
+                }
+            }
+            throw notFound;
         }
 
         public int Count

@@ -19,21 +19,8 @@ namespace Agilent.TMDeveloper.ComponentModel.Services.Data
         /// <summary>Fetches the best calibration through the first adapter that finds one.</summary>
         public object GetData(object requestor, CalibrationDataRequest request)
         {
-            DataComponentNotFoundException notFound = new DataComponentNotFoundException(Convert.ToString(request.SubjectOfCalibration), request);
-            foreach (CalibrationDataAdapter adapter in adapters)
-            {
-                try
-                {
-                    object data = adapter.GetData(requestor, request);
-                    if (data != null)
-                        return data;
-                }
-                catch (DataComponentNotFoundException e)
-                {
-                    notFound = e;
-                }
-            }
-            throw notFound;
+            return adapters.FirstFound(adapter => adapter.GetData(requestor, request),
+                new DataComponentNotFoundException(Convert.ToString(request.SubjectOfCalibration), request));
         }
 
         /// <summary>Stores the calibration through the first adapter that takes it.</summary>

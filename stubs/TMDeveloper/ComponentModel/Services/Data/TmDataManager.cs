@@ -18,21 +18,8 @@ namespace Agilent.TMDeveloper.ComponentModel.Services.Data
         /// <summary>Loads the data through the first adapter that finds it.</summary>
         public object GetData(object requestor, string identifier, Type type)
         {
-            DataComponentNotFoundException notFound = new DataComponentNotFoundException(identifier);
-            foreach (TmDataAdapter adapter in adapters)
-            {
-                try
-                {
-                    object data = adapter.GetData(requestor, identifier, type);
-                    if (data != null)
-                        return data;
-                }
-                catch (DataComponentNotFoundException e)
-                {
-                    notFound = e;
-                }
-            }
-            throw notFound;
+            return adapters.FirstFound(adapter => adapter.GetData(requestor, identifier, type),
+                new DataComponentNotFoundException(identifier));
         }
 
         /// <summary>Stores the data through the first adapter that takes it.</summary>
