@@ -120,6 +120,26 @@ namespace Agilent.TMAdapters.Standard.Tests
             }
         }
 
+        [Theory]
+        [InlineData("Model=N9020A Options=1CORE")]
+        [InlineData("Model=N9020A Options=B25, Presence=present")]
+        [InlineData("Model=E4440A Presence=not present")]
+        [InlineData("((Model=E4440A) or (Model=N9020A))")]
+        public void AModuleFilterMatchesTheEquipmentOfTheUnitUnderTest(string expression)
+        {
+            using (ConnectionHost host = new ConnectionHost())
+            {
+                ((AssetDescriptor)host.Environment.UnitUnderTest).ManufacturerInformation.Options.AddRange(new[] { "1CORE", "B25" });
+                host.Provider.ConfigurationFile = "<Connections xmlns='urn:Agilent.TMDeveloper.ComponentModel.Services.Station:Connection'>"
+                    + "<ConnectionObject Name='Matched' AcquisitionName='Attenuator' Filter='MatchEquipment(\"" + expression + "\")' />"
+                    + "<ConnectionObject Name='Other' AcquisitionName='Attenuator' /><TestConnectionState Name='Idle' /></Connections>";
+                Test test = host.Requestor<Test>();
+                host.Service.Initialize(test, "Idle");
+
+                Assert.Contains("MatchEquipment", Module(host, test, "Attenuator").Filter);
+            }
+        }
+
         [Fact]
         public void PromptTextTakesTheModelAndSerialOfTheStationAsset()
         {

@@ -149,6 +149,15 @@ namespace Agilent.TMAdapters.Standard.Tests
         }
 
         [Fact]
+        public void ModelOptionsFilterTakesACommaSeparatedOptionList()
+        {
+            File.WriteAllText(folder.File("List.csv"), "FormatVersion,2\r\nDriving Data\r\nFixed Values Data\r\n"
+                + "\"Model = N5242A Options = \"\"010, 020\"\"\"\r\nPower,1\r\nEnd of Fixed Values Data\r\nEnd of Driving Data\r\n");
+            SetUut("N5242A", "020");
+            Assert.Equal(1, Sweep("List").Power);
+        }
+
+        [Fact]
         public void RangeRowExpandsIntoPoints()
         {
             Copy("Sweep.csv");

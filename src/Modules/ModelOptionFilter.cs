@@ -135,7 +135,7 @@ namespace Agilent.TMAdapters.Services.Station
 					string K = LeftExpressionList.Groups[2].Value.ToLower().Replace(" ", "");
 					if ((K.Equals(",")||(K.Equals("or"))))
 					{
-						return (this.MatchEquipment(LeftExpressionList.Groups[1].Value, out error, out errorString) ||
+						return (this.MatchEquipment(LeftExpressionList.Groups[1].Value, out error, out errorString) || !error &&
 							//And reeval the right part of the expression.
 							this.MatchEquipment( multiEquipmentExpression.Substring(ContainingParenIndex + 1,
 							multiEquipmentExpression.Length - ContainingParenIndex - 2), out error, out errorString));
@@ -162,7 +162,7 @@ namespace Agilent.TMAdapters.Services.Station
 						, "^\\( *(.*?) *\\)$", RegexOptions.IgnoreCase);
 					if (EndingParenExpr.Success)
 					{
-						return this.MatchSingleEquipment(
+						return this.MatchEquipment(
 							multiEquipmentExpression.Substring(EndingParenExpr.Groups[1].Index,
 							EndingParenExpr.Groups[1].Length), out error, out errorString);
 					}
@@ -218,7 +218,7 @@ namespace Agilent.TMAdapters.Services.Station
 
 			//1. Check the Name = <EquipmentName or asterisks> [,]  Model.*> [,] Presence = <present|not present|(present|not present)>
 			Match EqulipmentExpressionWithPressence = Regex.Match(equipmentExpression, 
-				"^Name *= *?(?<name>[a-zA-Z0-9\\*\\?]+)?[, ]*(?<modeloption>Model.+)[, ]*Presence? *= *(?:(?<presence>.+)) *$",
+				"^Name *= *?(?<name>[a-zA-Z0-9\\*\\?]+)?[, ]*(?<modeloption>Model.+?)[, ]*Presence? *= *(?:(?<presence>.+)) *$",
 				RegexOptions.IgnoreCase);
 			if (EqulipmentExpressionWithPressence.Success)
 			{
@@ -230,7 +230,7 @@ namespace Agilent.TMAdapters.Services.Station
 				ArrayList equipmentOptions = new ArrayList(mi.Options.ToArray());
 				string modelAndOption = EqulipmentExpressionWithPressence.Groups["modeloption"].Value.ToLower();
 				return MatchModelInfo(modelAndOption, equipmemtModel, equipmentOptions
-					, out error, out errorString );
+					, out error, out errorString ) != EqulipmentExpressionWithPressence.Groups["presence"].Value.ToLower().Replace(" ", "").Equals("notpresent");
 			}
 			
 			//2. Check the Name = <EquipmentName or *>, Model.+ without presence
@@ -251,7 +251,7 @@ namespace Agilent.TMAdapters.Services.Station
 			
 			//3 Check the Unit Under Test with presence
 			Match UUTWithPressence = Regex.Match(equipmentExpression, 
-				"^(?<modeloption>Model.+)[, ]*Presence? *= *(?:(?<presence>.+)) *$", RegexOptions.IgnoreCase);
+				"^(?<modeloption>Model.+?)[, ]*Presence? *= *(?:(?<presence>.+)) *$", RegexOptions.IgnoreCase);
 			if (UUTWithPressence.Success)
 			{
 				AssetDescriptor ad = TestEnvironmentService.UnitUnderTest as AssetDescriptor;
@@ -268,7 +268,7 @@ namespace Agilent.TMAdapters.Services.Station
 				ArrayList equipmentOptions = new ArrayList(mi.Options.ToArray());
 				string modelAndOption = UUTWithPressence.Groups["modeloption"].Value.ToLower();
 				return MatchModelInfo(modelAndOption, equipmemtModel, equipmentOptions
-					, out error, out errorString );
+					, out error, out errorString ) != UUTWithPressence.Groups["presence"].Value.ToLower().Replace(" ", "").Equals("notpresent");
 			}
 		
 			//4 Check the Unit Under Test only without the presence
@@ -408,7 +408,7 @@ namespace Agilent.TMAdapters.Services.Station
 					string K = LeftExpressionList.Groups[2].Value.ToLower().Replace(" ", "");
 					if ((K.Equals(",")||(K.Equals("or"))))
 					{
-						return (MatchOptions(LeftExpressionList.Groups[1].Value, matchingOptions, out error, out errorString) ||
+						return (MatchOptions(LeftExpressionList.Groups[1].Value, matchingOptions, out error, out errorString) || !error &&
 							//And reeval the right part of the expression.
 							MatchOptions( OptionExpression.Substring(ContainingParenIndex + 1,
 							OptionExpression.Length - ContainingParenIndex - 2), matchingOptions, out error, out errorString));
@@ -450,7 +450,7 @@ namespace Agilent.TMAdapters.Services.Station
 			}
 						
 			Match SingleOption = System.Text.RegularExpressions.Regex.Match(OptionExpression
-				, "^(.*[^ ]) *(?<=(?:|\\)))(,|and|or) *([a-z0-9]+)$", RegexOptions.IgnoreCase);
+				, "^(.*[^ ]) *((?<=(?: |\\)))(?:and|or)|,) *([a-z0-9]+)$", RegexOptions.IgnoreCase);
 			if (SingleOption.Success)
 			{
 				string K = SingleOption.Groups[2].Value.ToLower().Replace(" ", "");

@@ -81,7 +81,7 @@ namespace Agilent.TMAdapters.Services.Data
             else
             {
                 match = Regex.Match(OptionExpression,
-                                    @"^(.*[^ ]) *(?<=(?: |\)))(,|and|or) +([a-z0-9!]+)$",
+                                    @"^(.*[^ ]) *((?<=(?: |\)))(?:and|or) +|, *)([a-z0-9!]+)$",
                                     RegexOptions.IgnoreCase);
                 if (match.Success)
                 {
