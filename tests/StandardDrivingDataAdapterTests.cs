@@ -169,6 +169,26 @@ namespace Agilent.TMAdapters.Standard.Tests
         }
 
         [Fact]
+        public void FixedValuesTableSetsStandardPropertiesWhateverTheHeadingsCase()
+        {
+            File.WriteAllText(folder.File("Std.csv"), "FormatVersion,2\r\nDriving Data\r\nfixed values data\r\ntrue\r\nDescription,Mine\r\nPower,1\r\n"
+                + "end of fixed values data\r\nEnd of Driving Data\r\n");
+            Assert.Equal("Mine", Sweep("Std").Description);
+            File.WriteAllText(folder.File("Spec.csv"), "FormatVersion,2\r\nSpecification Data\r\nFixed Values Data\r\ntrue\r\nDescription,Mine\r\n"
+                + "End of Fixed Values Data\r\nEnd of Specification Data\r\n");
+            Assert.Equal("Mine", ((StandardLimitSpec)adapter.Get(requestor, "Spec", typeof(StandardLimitSpec))).Description);
+        }
+
+        [Fact]
+        public void RangeHeadingWithoutStepNamesTheUnknownColumn()
+        {
+            File.WriteAllText(folder.File("Short.csv"), "FormatVersion,2\r\nDriving Data\r\nColumn Values Data\r\ntrue\r\nStartFrequency,StopFrequency\r\n"
+                + "1e9,2e9\r\nEnd of Column Values Data\r\nEnd of Driving Data\r\n");
+            DataComponentSerializationException error = Assert.Throws<DataComponentSerializationException>(() => Sweep("Short"));
+            Assert.Contains("unable to find the column name 'startfrequency'", error.InnerException.Message);
+        }
+
+        [Fact]
         public void ResourceKeyReadsTheFileEmbeddedInTheRequestorsAssembly()
         {
             Assert.Equal(-10, Sweep("res://StandardSweep.csv").Power);

@@ -875,7 +875,7 @@ namespace Agilent.TMAdapters.Services.Data
 
 					// Load the table header - fixed values and setup variables tables have fixed Name/Value
 					//   columns, all other tables read the next line which contains the column headings
-					if (tableName == SetupVariablesTableName || tableName.EndsWith(FixedDataTableName)) // fixed values || Setup Variables
+					if (tableName.ToLower().Replace(" ", "") == SetupVariablesTableName.ToLower().Replace(" ", "") || tableName.ToLower().Replace(" ", "").EndsWith(FixedDataTableName.ToLower().Replace(" ", ""))) // fixed values || Setup Variables
 					{
 						// Set the column data table header
 						table.ColumnLineNumber = 0;  // no line numbers for fixed values
@@ -981,7 +981,7 @@ namespace Agilent.TMAdapters.Services.Data
 					// validate that the current name in the SDD file exists in the holder type
 					if (pd == null)
 					{
-						exceptionContext = string.Format(exceptionContext, lineNumber);
+						exceptionContext = exceptionContext.Replace("{0}", lineNumber.ToString());
 						throw new TmException(exceptionContext + " - unable to find the fixed value name '" + row[1] + "' in the data object fixed values.");
 					}
 
@@ -989,7 +989,7 @@ namespace Agilent.TMAdapters.Services.Data
 
 					if (value == null && EmptyFieldHandling == EmptyFieldHandling.Error)
 					{
-						exceptionContext = string.Format(exceptionContext, lineNumber);
+						exceptionContext = exceptionContext.Replace("{0}", lineNumber.ToString());
 						throw new TmException(exceptionContext + " - the fixed value name '" + row[1] + "' value '" + row[2] + "' doesn't match the data object fixed value type '" + pd.PropertyType + "'.");
 					}
 					if (value == null && EmptyFieldHandling == EmptyFieldHandling.Coerce)
@@ -1001,7 +1001,10 @@ namespace Agilent.TMAdapters.Services.Data
 						pd.SetValue(holder, value);
 					}
 					
-					m_checkDD.SetFixedDataStatus(pd.Name);
+					if (FixedPropertyDescriptors.Contains(pd))
+					{
+						m_checkDD.SetFixedDataStatus(pd.Name);
+					}
 				}
 			}
 
@@ -1023,7 +1026,7 @@ namespace Agilent.TMAdapters.Services.Data
 				PropertyDescriptor pd;
 				string exceptionContext = "error loading '" + sourceTable.TableName + "' table with UUT description '" + sourceTable.UUTExpr + "' into data object '" + holder + "'";
 				Match match = Regex.Match(((string) sourceColumnNames[1]), "^start(\\w*)$", RegexOptions.IgnoreCase);
-				if (match.Success)
+				if (match.Success && sourceColumnNames.Count > 3)
 				{
 					// Found in 'magic column' 'start'
 					string name = match.Groups[1].Value;
@@ -1088,7 +1091,7 @@ namespace Agilent.TMAdapters.Services.Data
 						pd = holderColumns.Find(key, true);
 						if (pd == null)
 						{
-							exceptionContext = string.Format("error on line {0} of file - " + exceptionContext, ColumnLineNumber);
+							exceptionContext = "error on line " + ColumnLineNumber + " of file - " + exceptionContext;
 							throw new TmException(exceptionContext + " - unable to find the column name '" + key + "' in the data object columns.");
 						}
 
@@ -1354,9 +1357,9 @@ namespace Agilent.TMAdapters.Services.Data
 				//Utilize the type converter to write out an invariant string
 				string resultString = converter.ConvertToInvariantString(val);
 
-				//escape quote characters in string[] properties because the EndArray() matching parser doesn't 
-				//handle them.
-				if (pd.PropertyType == typeof(string[]))
+				//escape quote characters in string properties so that their quoted field reads back, and in string[]
+				//properties because the EndArray() matching parser doesn't handle them.
+				if (pd.PropertyType == typeof(string[]) || pd.PropertyType == typeof(string))
 				{
 					resultString = resultString.Replace("\"", "\"" + "\"");
 				}

@@ -511,7 +511,7 @@ namespace Agilent.TMAdapters.Services.Data {
                 int uutExprLineNumber = this.m_lineNumber;
                 errorMessage = errorMessage + " with UUT description '" + uutExpr + "'";
                 table = new DrivingDataTable(tableName, nameLineNumber, uutExpr, uutExprLineNumber);
-                if (tableName == SetupVariablesTableName || tableName.EndsWith(FixedDataTableName)) {
+                if (tableName.ToLower().Replace(" ", "") == SetupVariablesTableName.ToLower().Replace(" ", "") || tableName.ToLower().Replace(" ", "").EndsWith(FixedDataTableName.ToLower().Replace(" ", ""))) {
                     table.ColumnLineNumber = 0;
                     fieldCount = 2;
                     table.Columns.Add(LineNumberName.ToLower().Replace(" ", ""), typeof(int));
@@ -573,12 +573,12 @@ namespace Agilent.TMAdapters.Services.Data {
                     pd = standardProps.Find(name, true);
                 }
                 if (pd == null) {
-                    errorMessage = string.Format(errorMessage, lineNumber);
+                    errorMessage = errorMessage.Replace("{0}", lineNumber.ToString());
                     throw new TmException(string.Concat(new object[] { errorMessage, " - unable to find the fixed value name '", row[1], "' in the data object fixed values." }));
                 }
                 object value = this.ConvertFromString(row[2].ToString(), pd);
                 if (value == null && this.EmptyFieldHandling == EmptyFieldHandling.Error) {
-                    errorMessage = string.Format(errorMessage, lineNumber);
+                    errorMessage = errorMessage.Replace("{0}", lineNumber.ToString());
                     throw new TmException(string.Concat(new object[] { errorMessage, " - the fixed value name '", row[1], "' value '", row[2], "' doesn't match the data object fixed value type '", pd.PropertyType, "'." }));
                 }
                 if (value == null && this.EmptyFieldHandling == EmptyFieldHandling.Coerce) {
@@ -587,7 +587,9 @@ namespace Agilent.TMAdapters.Services.Data {
                 if (value != null) {
                     pd.SetValue(holder, value);
                 }
-                this.m_checkDD.SetFixedDataStatus(pd.Name);
+                if (fixedProps.Contains(pd)) {
+                    this.m_checkDD.SetFixedDataStatus(pd.Name);
+                }
             }
         }
 
@@ -602,7 +604,7 @@ namespace Agilent.TMAdapters.Services.Data {
             PropertyDescriptor pd;
             string errorMessage = string.Concat(new object[] { "error loading '", sourceTable.TableName, "' table with UUT description '", sourceTable.UUTExpr, "' into data object '", holder, "'" });
             Match startMatch = Regex.Match((string)columnNames[1], "^start(\\w*)$", RegexOptions.IgnoreCase);
-            if (startMatch.Success) {
+            if (startMatch.Success && columnNames.Count > 3) {
                 string name = startMatch.Groups[1].Value;
                 if (Regex.Match((string)columnNames[2], "^stop" + name + "$", RegexOptions.IgnoreCase).Success && Regex.Match((string)columnNames[3], "^(step|numberofpoints)$", RegexOptions.IgnoreCase).Success) {
                     name = name.ToLower().Replace(" ", "");
@@ -631,7 +633,7 @@ namespace Agilent.TMAdapters.Services.Data {
                 if (columnName != LineNumberName.ToLower().Replace(" ", "")) {
                     pd = props.Find(columnName, true);
                     if (pd == null) {
-                        errorMessage = string.Format("error on line {0} of file - " + errorMessage, columnLineNumber);
+                        errorMessage = "error on line " + columnLineNumber + " of file - " + errorMessage;
                         throw new TmException(errorMessage + " - unable to find the column name '" + columnName + "' in the data object columns.");
                     }
                     columnMap.Add(columnName, pd);
@@ -783,7 +785,7 @@ namespace Agilent.TMAdapters.Services.Data {
                 throw new DataComponentSerializationException(string.Format(Resources.DataComponentCouldNotWriteProperty, pd.Name, pd.PropertyType, pd.ComponentType));
             }
             string text = converter.ConvertToInvariantString(val);
-            if (pd.PropertyType == typeof(string[])) {
+            if (pd.PropertyType == typeof(string[]) || pd.PropertyType == typeof(string)) {
                 text = text.Replace("\"", "\"\"");
             }
             return text;
