@@ -68,6 +68,23 @@ namespace Agilent.TMAdapters.Standard.Tests
         }
 
         [Fact]
+        public void APathPromptFragmentInAStateWithoutAPromptIsNoPrompt()
+        {
+            using (TestFolder folder = StationFolder("Station.xml"))
+            using (ConnectionHost host = new ConnectionHost())
+            {
+                string file = folder.File("Station.xml");
+                File.WriteAllText(file, File.ReadAllText(file).Replace("Name=\"A1\"", "Name=\"A1\" PromptFragmentText=\"Plug Cable1\""));
+                Test test = Initialized(host, "Station.xml");
+
+                Module(host, test, "Matrix").Connect("A1");
+                Module(host, test, "Fixture").Connect("B1");
+
+                Assert.Equal("Stimulus", host.Provider.ConnectionStateStore.CurrentTestConnectionState);
+            }
+        }
+
+        [Fact]
         public void ChangingToAnUnknownStateFails()
         {
             using (StationFolder("Station.xml"))

@@ -591,7 +591,7 @@ namespace Agilent.TMAdapters.Services.Station
                             length = 11;
 
                             // No close, so just ignore the starting '{[asset]' character
-                            summaryString.Append(input.Substring(index, input.Length - index - 1));
+                            summaryString.Append(input.Substring(index + 1, input.Length - index - 1));
 
                             if (throwException)
                             {
@@ -839,15 +839,19 @@ namespace Agilent.TMAdapters.Services.Station
                     int incr = m_baseConnectionProvider.m_tempHtmlFileCount;
                     string tempFile = System.IO.Path.GetFullPath(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(fileName)
                                                                     , "TempHtml" + incr + ".htm"));
-                    TextWriter filewriter = new StreamWriter(tempFile);
+                    TextWriter filewriter = null;
 
                     try
                     {
+                        filewriter = new StreamWriter(tempFile);
                         filewriter.Write(FormatAsset(fileReader.ReadToEnd()));
                     }
                     finally
                     {
-                        filewriter.Close();
+                        if (filewriter != null)
+                        {
+                            filewriter.Close();
+                        }
                         fileReader.Close();
                     }
 
@@ -1125,6 +1129,7 @@ namespace Agilent.TMAdapters.Services.Station
                                                                                   , m_baseConnectionProvider.GetConfigFile(ConfigFile)));
                             if (childStream != null)
                             {
+                                childStream.Close();
                                 embedded = true;
                             }
                         }
@@ -1149,6 +1154,7 @@ namespace Agilent.TMAdapters.Services.Station
                             }
 
                             childDom.Load(childStream);
+                            childStream.Close();
                         }
                         else
                         {
@@ -1414,7 +1420,7 @@ namespace Agilent.TMAdapters.Services.Station
                 if (module == null)
                 {
                     throw new ConnectionResourceAcquisitionException(string.Format(CultureInfo.CurrentCulture
-                                , Resources.ConnectionObjectNotFound, "unknown", promptName));
+                                , Resources.ConnectionObjectNotFound, promptName));
                 }
 
                 if (typeof(ISimpleConnection).IsAssignableFrom(module.GetType()))
@@ -1939,7 +1945,7 @@ namespace Agilent.TMAdapters.Services.Station
 
                 ((ConnectionModule)module).SetStatus(ConnectionStatus.NotConnected, connectionPath, 0);
  
-                this.ConnectionStateStore.SetState(m_currentRequestor, prompt.State, null);
+                this.ConnectionStateStore.SetState(m_currentRequestor, prompt == null ? string.Empty : prompt.State, null);
 
                 Trace.WriteLineIf(TmTraceSwitch.ConnectionSwitch.TraceStatus
                                   , new TmTraceEntry(this, TmTraceSwitch.ConnectionSwitch, TmTraceLevel.Status,
@@ -1954,7 +1960,7 @@ namespace Agilent.TMAdapters.Services.Station
                                              , this.ConnectionStateStore.RetryCount, false));
                 }
 
-                if (prompt.State != string.Empty)
+                if (prompt != null && prompt.State != string.Empty)
                 {
                     Trace.WriteLineIf(TmTraceSwitch.ConnectionSwitch.TraceStatus
                                         , new TmTraceEntry(this, TmTraceSwitch.ConnectionSwitch, TmTraceLevel.Status,
@@ -2160,7 +2166,7 @@ namespace Agilent.TMAdapters.Services.Station
                         }
                     }
 
-                    if (promptString != string.Empty && pI.IsHtml != true)
+                    if (promptString != string.Empty && pI != null && pI.IsHtml != true)
                     {
                         if (pI.Text == string.Empty)
                         {
@@ -3501,15 +3507,22 @@ namespace Agilent.TMAdapters.Services.Station
             }
 
             // The validator keeps its XmlResolver: without one it does not look the schema up in Schemas.
+            // The DTD is ignored instead, so that no external DTD or entity is read.
+            ((XmlTextReader)validatingReader.Reader).DtdProcessing = DtdProcessing.Ignore;
             validatingReader.ValidationType = ValidationType.Schema;
             validatingReader.Schemas.Add(SchemaCollection);
             validatingReader.ValidationEventHandler += ValidationCallBack;
 
-            while (validatingReader.Read())
+            try
             {
+                while (validatingReader.Read())
+                {
+                }
             }
-
-            validatingReader.Close();
+            finally
+            {
+                validatingReader.Close();
+            }
 
             if (m_configurationFile.IndexOf
                 ("urn:Agilent.TMDeveloper.ComponentModel.Services.Station:Connection") != -1)
@@ -3779,12 +3792,21 @@ namespace Agilent.TMAdapters.Services.Station
                     }
 
                     // The validator keeps its XmlResolver: without one it does not look the schema up in Schemas.
+                    // The DTD is ignored instead, so that no external DTD or entity is read.
+                    ((XmlTextReader)validatingReader.Reader).DtdProcessing = DtdProcessing.Ignore;
                     validatingReader.ValidationType = ValidationType.Schema;
                     validatingReader.Schemas.Add(SchemaCollection);
                     validatingReader.ValidationEventHandler += ValidationCallBack;
 
-                    while (validatingReader.Read())
+                    try
                     {
+                        while (validatingReader.Read())
+                        {
+                        }
+                    }
+                    finally
+                    {
+                        validatingReader.Close();
                     }
 
                     XmlDocument childDom = new XmlDocument();
@@ -3795,6 +3817,7 @@ namespace Agilent.TMAdapters.Services.Station
                                      (ReplaceResourceFileName(childFile, GetConfigFile(this.ConfigurationFile)));
 
                         childDom.Load(childStream);
+                        childStream.Close();
                     }
                     else
                     {
