@@ -68,6 +68,42 @@ namespace Agilent.TMAdapters.Standard.Tests
         }
 
         [Fact]
+        public void EachModuleIsPairedWithItsOwnPathWhenAStateTakesAPathNoModuleConnected()
+        {
+            using (ConnectionHost host = new ConnectionHost())
+            {
+                host.Provider.ConfigurationFile = "<Connections xmlns='urn:Agilent.TMDeveloper.ComponentModel.Services.Station:Connection'>"
+                    + "<ConnectionObject Name='M1'><ConnectionPath Name='P1' /></ConnectionObject><ConnectionObject Name='M2'><ConnectionPath Name='P2' /></ConnectionObject>"
+                    + "<TestConnectionState Name='Idle' DirectTransition='ForceChange' /><TestConnectionState Name='Both' DirectTransition='ActionOnlyOverrideFile' NoPrompt='true'>"
+                    + "<ConnectionPaths><ConnectionPath>P1</ConnectionPath><ConnectionPath>P2</ConnectionPath></ConnectionPaths></TestConnectionState></Connections>";
+                Test test = host.Requestor<Test>();
+                host.Service.Initialize(test, "Idle");
+                ConnectionModule m1 = Module(host, test, "M1");
+                ConnectionModule m2 = Module(host, test, "M2");
+                m1.Locator = "TM:/M1";
+                m2.Locator = "TM:/Rack/M2";
+
+                m1.Connect("P1");
+                host.Service.ChangeToState(test, "Both");
+
+                Assert.Equal(ConnectionStatus.Connected, m1.GetPath("P1").Status);
+                Assert.Equal(ConnectionStatus.NotConnected, m2.GetPath("P2").Status);
+            }
+        }
+
+        [Fact]
+        public void AnUnknownPathWithoutConnectionPointsNeedsAction()
+        {
+            using (StationFolder("Main.xml", "Fixture.xml"))
+            using (ConnectionHost host = new ConnectionHost())
+            {
+                Test test = Initialized(host, "Main.xml");
+
+                Assert.True(host.Provider.ConnectionStateStore.IsActionRequired(test, "Calibration", new[] { Module(host, test, "Fixture").GetPath("B1") }));
+            }
+        }
+
+        [Fact]
         public void ChangingToAnUnknownStateFails()
         {
             using (StationFolder("Station.xml"))

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using System.Xml;
 using Agilent.TMAdapters.Services.Station;
@@ -50,6 +51,21 @@ namespace Agilent.TMAdapters.Standard.Tests
                 Names(report, "/ConnectionReport/Issues/Issue[@Count != '0']/@Kind"));
             Assert.Contains("A9", Names(report, "/ConnectionReport/Issues/Issue[@Kind='PathNotFound']/Text").Single());
             Assert.Contains("PowerMeter", Names(report, "/ConnectionReport/Issues/Issue[@Kind='PathAssetNotDefined']/Text").Single());
+        }
+
+        [Fact]
+        public void TheHtmlPromptFileIsClosedAfterTheReport()
+        {
+            using (TestFolder folder = ConnectionProviderTests.StationFolder("QaBroken.xml"))
+            using (ConnectionHost host = new ConnectionHost())
+            {
+                File.WriteAllText(folder.File("Calibration.htm"), "<p>Calibrate</p>");
+                host.MakeDefault();
+                host.Provider.ConfigurationFile = folder.File("QaBroken.xml");
+                new ConnectionQAComponent().GenerateReport(host.Provider);
+
+                File.WriteAllText(folder.File("Calibration.htm"), "<p>Calibrate again</p>");
+            }
         }
 
         [Fact]

@@ -618,7 +618,7 @@ namespace Agilent.TMAdapters.Services.Station {
 
                     foreach (Agilent.TMDeveloper.ComponentModel.Connections.Path p in cP.Module.GetPaths()) {
                         if (p.PathElements.Count <= 0) {
-                            break;
+                            continue;
                         }
                         string[] passets = p.PathElements[0].GetAllAssets();
                         if ((passets != null) && (passets.Length > 0)) {
@@ -753,7 +753,7 @@ namespace Agilent.TMAdapters.Services.Station {
                         this.stateRelation.Add(
                             sT.PreviousState, new ArrayList(new[] { transitionsElement }));
                     }
-                    break;
+                    continue;
                 } catch (AssetResourceAcquisitionException assEx) {
                     if ((this.ReportSwitch & ReportSwitch.AssetExistence) == ReportSwitch.AssetExistence) {
                         this.AddIssue(
@@ -766,7 +766,7 @@ namespace Agilent.TMAdapters.Services.Station {
                         this.stateRelation.Add(
                             sT.PreviousState, new ArrayList(new[] { transitionsElement }));
                     }
-                    break;
+                    continue;
                 }
                 if (tCS.Site.DesignMode) {
                     try {
@@ -910,7 +910,7 @@ namespace Agilent.TMAdapters.Services.Station {
                     int noOfSubstitutions = 0;
                     XmlElement ffE = this.reportXmlDom.CreateElement(FormattedFile);
                     htmlElement.AppendChild(ffE);
-                    TextReader r = File.OpenText(fileName);
+                    string text = File.ReadAllText(fileName);
                     string instFileName = System.IO.Path.GetFullPath(
                         System.IO.Path.Combine(
                             System.IO.Path.GetDirectoryName(fileName), "TempHtml" + this.n + ".htm"));
@@ -918,7 +918,8 @@ namespace Agilent.TMAdapters.Services.Station {
                     TextWriter wr = new StreamWriter(instFileName);
                     try {
                         wr.Write(
-                            this.provider.GetFilterProvider(this.requestor).FormatAsset(r.ReadToEnd(), out noOfSubstitutions, true));
+                            this.provider.GetFilterProvider(this.requestor).FormatAsset(text, out noOfSubstitutions, true));
+                        text = string.Empty;
                     } catch (FormatException forEx) {
                         if ((this.ReportSwitch & ReportSwitch.SyntaxError) == ReportSwitch.SyntaxError) {
                             this.AddIssue(
@@ -942,7 +943,7 @@ namespace Agilent.TMAdapters.Services.Station {
                         }
                     } finally {
                         wr.Write(
-                            this.provider.GetFilterProvider(this.requestor).FormatAsset(r.ReadToEnd()));
+                            this.provider.GetFilterProvider(this.requestor).FormatAsset(text));
                     }
                     wr.Close();
                     ffE.SetAttribute(

@@ -311,7 +311,7 @@ namespace Agilent.TMAdapters.Services.Station
                     //Even subconnectionpath is part of Connection Collection, we remove it
                     //once the disconnected point is within the collection.
                     if (substate.ConnectionPath.ConnectionPoints.Contains(point) &&
-                        !toRemovePaths.Contains(substate) && (!connectionPoints.Equals(substate.ConnectionPath.ConnectionPoints)))
+                        !toRemovePaths.Contains(substate.ConnectionPath) && (!connectionPoints.Equals(substate.ConnectionPath.ConnectionPoints)))
                     {
                         toRemovePaths.Add(substate.ConnectionPath);
                     }
@@ -361,8 +361,10 @@ namespace Agilent.TMAdapters.Services.Station
             // 
             try
             {
-                modules.Sort(0, modules.Count, new LocatorComparer());
-                connPaths.Sort(0, connPaths.Count, new LocatorComparer(true));
+                object[] sortedModules = modules.ToArray(), sortedPaths = connPaths.ToArray();
+                Array.Sort(sortedModules, sortedPaths, new LocatorComparer());
+                modules = new ArrayList(sortedModules);
+                connPaths = new ArrayList(sortedPaths);
 
                 modules.Reverse(0, modules.Count);
                 connPaths.Reverse(0, modules.Count);
@@ -395,8 +397,10 @@ namespace Agilent.TMAdapters.Services.Station
 			// 
 			try
 			{
-				modules.Sort(0, modules.Count, new LocatorComparer());
-				connPaths.Sort(0, connPaths.Count, new LocatorComparer(true));
+				object[] sortedModules = modules.ToArray(), sortedPaths = connPaths.ToArray();
+				Array.Sort(sortedModules, sortedPaths, new LocatorComparer());
+				modules = new ArrayList(sortedModules);
+				connPaths = new ArrayList(sortedPaths);
 
 				modules.Reverse(0, modules.Count);
 				connPaths.Reverse(0, modules.Count);
@@ -699,7 +703,7 @@ namespace Agilent.TMAdapters.Services.Station
                 }
                 else
                 {
-                    if (connPath.ConnectionPoints.Count > 0 ||
+                    if (connPath.ConnectionPoints.Count <= 0 ||
                         !ContainsCollection(m_connectionPointStore, RedirectedConnectionPoints(requestor, connPath.ConnectionPoints)))
                     {
                         actionReq = true;
