@@ -41,6 +41,7 @@ namespace Agilent.TMAdapters.Standard.Tests
                 ResourceNameManager.SetTableColumns(table);
                 table.Rows.Add("ConnectionObject", "Dmm", "Dmm2");
                 table.Rows.Add("", "Scope", "Scope1");
+                table.Rows.Add("ASSET", "Bus,1", "'Gpib \"0\"'");
                 data.Tables.Add(table);
 
                 using (ResourceNameFileAdapter writer = Adapter(csv, file))
@@ -49,8 +50,8 @@ namespace Agilent.TMAdapters.Standard.Tests
                 using (ResourceNameFileAdapter reader = Adapter(csv, file))
                 {
                     DataTable read = reader.RedirectionData.Tables[ResourceNameManager.DataTableName];
-                    Assert.Equal(2, read.Rows.Count);
-                    for (int r = 0; r < 2; r++)
+                    Assert.Equal(3, read.Rows.Count);
+                    for (int r = 0; r < 3; r++)
                         Assert.Equal(table.Rows[r].ItemArray, read.Rows[r].ItemArray);
                 }
             }

@@ -70,6 +70,7 @@ namespace Agilent.TMAdapters.Services.Runtime
             if (m_isLogging)
             {
                 // Write the trace record
+                lock (m_writeLock)
                 try
                 {
                     // Lazily allocate the results file
@@ -155,7 +156,7 @@ namespace Agilent.TMAdapters.Services.Runtime
             {
                 StopTimer();
 
-                lock(m_xmlWriter)
+                lock(m_writeLock)
                 {
                     // The next string that will be written into the file
                     this.m_xmlWriter.WriteRaw(c_EndTags);
@@ -231,10 +232,10 @@ namespace Agilent.TMAdapters.Services.Runtime
 
             m_xmlWriter.WriteStartElement("LogEntry");
 
-            String timestampText = String.Format("{0} {1}:{2}:{3}.{4}", timeStamp.ToShortDateString(), timeStamp.Hour, timeStamp.Minute, timeStamp.Second, timeStamp.Millisecond);
+            String timestampText = String.Format("{0} {1}:{2}:{3}.{4:D3}", timeStamp.ToShortDateString(), timeStamp.Hour, timeStamp.Minute, timeStamp.Second, timeStamp.Millisecond);
             m_xmlWriter.WriteElementString(c_TimeStamp, timestampText);
             m_xmlWriter.WriteElementString(c_Level, level.ToString());
-            m_xmlWriter.WriteElementString(c_Message, Escape(message));
+            m_xmlWriter.WriteElementString(c_Message, EscapeSpecialCharacters ? Escape(message) : message);
 
             // Get the trace caller
             m_xmlWriter.WriteElementString(c_Caller, callerLocator);
@@ -314,15 +315,17 @@ namespace Agilent.TMAdapters.Services.Runtime
         {
             StopTimer();
 
-            if (m_xmlWriter == null)
+            lock (m_writeLock)
             {
-                return;
+                if (m_xmlWriter == null)
+                {
+                    return;
+                }
+
+                m_xmlWriter.Flush();
+                m_xmlWriter.Close();
+                m_xmlWriter = null;
             }
-
-            m_xmlWriter.Flush();
-            m_xmlWriter.Close();
-            m_xmlWriter = null;
-
         }
 
         private void OpenLog()
@@ -381,7 +384,10 @@ namespace Agilent.TMAdapters.Services.Runtime
 
         void m_timer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            this.WriteBuffer();
+            lock (m_writeLock)
+            {
+                this.WriteBuffer();
+            }
         }
         #endregion
 
@@ -509,6 +515,7 @@ namespace Agilent.TMAdapters.Services.Runtime
         private Timer m_timer = null;
 
         // Write lock gets the xml file lock
+        private readonly object m_writeLock = new object();
         private XmlTextWriter m_xmlWriter = null;
 
         private const string c_defaultFilename = "{TmDeveloperData}\\Results\\TmLogFile.xml";

@@ -200,14 +200,12 @@ namespace Agilent.TMAdapters.Services.Runtime
             {
                 m_xmlWriter.WriteStartElement(e.Name);
             }
-            if(e.AttributeCollection ==null)
+            if(e.AttributeCollection !=null)
             {
-                return;
-            }
-
-            foreach(DictionaryEntry entry in  e.AttributeCollection)
-            {
-                m_xmlWriter.WriteAttributeString(entry.Key.ToString(),entry.Value.ToString());
+                foreach(DictionaryEntry entry in  e.AttributeCollection)
+                {
+                    m_xmlWriter.WriteAttributeString(entry.Key.ToString(),entry.Value.ToString());
+                }
             }
 
             if(e.Units != string.Empty)

@@ -17,6 +17,7 @@ namespace Agilent.TMAdapters.Services.Data
         private int _fields;
         private int _pos, _used;
         private char _quoteChar;
+        private char _eol;
         private char _colDelim = ',';
         private const int EOF = 0xFFFF;
 
@@ -130,7 +131,7 @@ namespace Agilent.TMAdapters.Services.Data
             if (c == '\0')
                 return 0;
 
-            if (c == '\n') 
+            if (c == '\n' && _eol == '\r') 
                 c = ReadChar();
 
             while (c == '\r' || c == '\n' || c == ' ')
@@ -209,6 +210,7 @@ namespace Agilent.TMAdapters.Services.Data
                 }
             } while (c != '\0' && c != '\r' && c != '\n');
 
+            _eol = c;
             lines++;
             return lines;
         }

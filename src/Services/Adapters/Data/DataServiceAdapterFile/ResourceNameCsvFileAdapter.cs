@@ -103,10 +103,10 @@ namespace Agilent.TMAdapters.Services.Data
         {
             if (data == null) return;
 
-            UnsubscribeFileChangeEvents();
-
             string fileName = GetFilename();
             CreateDirectory(fileName);
+
+            UnsubscribeFileChangeEvents();
 
             try
             {
@@ -141,17 +141,19 @@ namespace Agilent.TMAdapters.Services.Data
                     new TmTraceEntry(this, TmTraceSwitch.DataSwitch, TmTraceLevel.Verbose,
                     AdapterName + " - resource redirection file '" + 
                     filenameWithPath + "' failed to open for reading."));
-                string msg = string.Format(AdapterName + 
-                    ": problem accessing file '{0}' - " + ex.Message, filenameWithPath);
+                string msg = AdapterName + string.Format(
+                    ": problem accessing file '{0}' - {1}", filenameWithPath, ex.Message);
                 throw new TmException(msg);
             }
 
             try
             {
                 m_csvReader = new CsvReader(m_textReader, 512);
+                m_lineNumber = 0;
 
                 // First find the resource redirection table
-                FindResoucreRedirectionTable();
+                if (!FindResoucreRedirectionTable())
+                    throw new TmException("'" + ResourceRedirectionTableNameStart + "' not found.");
                 DataTable resourceRedirectionTable = LoadResoucreRedirectionTable();
                 set.Tables.Add(resourceRedirectionTable);
             }
@@ -184,8 +186,8 @@ namespace Agilent.TMAdapters.Services.Data
                     new TmTraceEntry(this, TmTraceSwitch.DataSwitch, TmTraceLevel.Verbose,
                     AdapterName + " - resource redirection file '" + 
                     filenameWithPath + "' failed to open for writing."));
-                string msg = string.Format(AdapterName + 
-                    ": problem accessing file '{0}' - " + ex.Message, filenameWithPath);
+                string msg = AdapterName + string.Format(
+                    ": problem accessing file '{0}' - {1}", filenameWithPath, ex.Message);
                 throw new TmException(msg);
             }
 
@@ -211,7 +213,11 @@ namespace Agilent.TMAdapters.Services.Data
                     {
                         foreach (DataColumn column in table.Columns)
                         {
-                            m_textWriter.Write(row[column.ColumnName]);
+                            // Quote a value that would not read back unquoted, doubling its quotes
+                            string value = row[column.ColumnName].ToString();
+                            if (value.IndexOfAny(new char[] { ',', '"', '\'', '\r', '\n' }) >= 0 || value.Trim() != value)
+                                value = "\"" + value.Replace("\"", "\"\"") + "\"";
+                            m_textWriter.Write(value);
                             if (column.Ordinal < table.Columns.Count - 1)
                             {
                                 m_textWriter.Write(",");

@@ -86,10 +86,10 @@ namespace Agilent.TMAdapters.Services.Data
         {
             if (data == null) return;
 
-            UnsubscribeFileChangeEvents();
-
             string fileName = GetFilename();
             CreateDirectory(fileName); 
+
+            UnsubscribeFileChangeEvents();
             
             try
             {
