@@ -203,6 +203,23 @@ namespace TMAdapters.Standard.Tests
             Assert.Equal("a, b", loaded.AllRows.Cast<PowerCal.Row>().First().Comment);
         }
 
+        [Theory]
+        [InlineData("export.xml")]
+        [InlineData("export.csv")]
+        public void SaveToFile_Version2KeepsASubjectThatIsNotThreeParts(string name)
+        {
+            Directory.CreateDirectory(dir);
+            string file = Path.Combine(dir, name);
+            PowerCal cal = NewCal(DateTime.Today, 1);
+            cal.SubjectOfCalibration = "Bench 7";
+
+            adapter.SaveToFile(file, cal, TmDataComponentSerializerVersion.Version_2_0);
+            PowerCal loaded = new PowerCal();
+            adapter.LoadFromFile(file, loaded);
+
+            Assert.Equal("Bench 7", loaded.SubjectOfCalibration);
+        }
+
         private class UniqueIdComparer : System.Collections.Generic.IEqualityComparer<PowerCal>
         {
             public bool Equals(PowerCal x, PowerCal y) { return x != null && y != null && x.UniqueIdentifier == y.UniqueIdentifier; }

@@ -40,6 +40,32 @@ namespace TMAdapters.Standard.Tests
         }
     }
 
+    [Serializable]
+    public class Band
+    {
+        public double Low;
+        public double High;
+    }
+
+    [Serializable]
+    public class OtherBand
+    {
+        public static int Loaded;
+
+        [System.Runtime.Serialization.OnDeserialized]
+        private void Done(System.Runtime.Serialization.StreamingContext context) { Loaded++; }
+    }
+
+    public class BandData : DrivingData
+    {
+        public Band Band { get; set; }
+    }
+
+    public class OtherBandData : DrivingData
+    {
+        public OtherBand Band { get; set; }
+    }
+
     /// <summary>Reaches the adapter's protected members the way the host's TmDataManager does.</summary>
     public class DrivingAdapter : DrivingDataFileSystemAdapter
     {
@@ -110,6 +136,32 @@ namespace TMAdapters.Standard.Tests
             Assert.Equal("a, b", rows[0].Note);
             Assert.Equal(2e6, rows[1].Freq);
             Assert.Equal(-12.5, rows[1].Power);
+        }
+
+        [Fact]
+        public void SetData_CsvKeepsLineBreaksInTexts()
+        {
+            adapter.SaveFormat = SaveFormat.CSV;
+            SweepData data = NewSweep();
+            data.Title = "two\r\nlines";
+            data.AllRows.Cast<SweepData.Row>().First().Note = "x\ny";
+
+            adapter.Set(this, "Sweep", data);
+            SweepData loaded = (SweepData)adapter.Get(this, "Sweep", typeof(SweepData));
+
+            Assert.Equal("two\r\nlines", loaded.Title);
+            Assert.Equal("x\ny", loaded.AllRows.Cast<SweepData.Row>().First().Note);
+        }
+
+        [Fact]
+        public void GetData_XmlSoapValueLoadsOnlyAsThePropertysType()
+        {
+            adapter.Set(this, "Band", new BandData { Band = new Band { Low = 1, High = 2 } });
+            adapter.Set(this, "Other", new OtherBandData { Band = new OtherBand() });
+
+            Assert.Equal(2, ((BandData)adapter.Get(this, "Band", typeof(BandData))).Band.High);
+            Assert.Throws<DataComponentSerializationException>(() => adapter.Get(this, "Other", typeof(BandData)));
+            Assert.Equal(0, OtherBand.Loaded);
         }
 
         [Theory]

@@ -189,6 +189,13 @@ namespace Agilent.TMAdapters.Standard.Tests
         }
 
         [Fact]
+        public void NewFileInfoWithNoDirectoriesHasNoDirectory()
+        {
+            adapter.Directories = new string[0];
+            Assert.Null(((StandardDrivingDataAdapter.InstanceDataInfo)adapter.Info()).Directory);
+        }
+
+        [Fact]
         public void ValidationNamesTheLineOfABadValue()
         {
             string good = Copy("Sweep.csv"), bad = Copy("BadValue.csv");

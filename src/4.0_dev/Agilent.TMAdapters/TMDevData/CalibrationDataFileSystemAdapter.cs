@@ -588,7 +588,7 @@ namespace Agilent.TMAdapters.Services.Data
 
 		private TmDataComponentSerializer GetSerializer(string path)
 		{
-			string ext = Path.GetExtension(path);
+			string ext = Path.GetExtension(path).ToLowerInvariant();
 			TmDataComponentSerializer result = null;
 
 			if (ext == CalibrationDataFileSystemAdapter.s_extension_csv)

@@ -198,7 +198,7 @@ namespace Agilent.TMAdapters.Services.Data
 		        // m_directories can be empty sometimes -
 		        // ex. when creating a user config where the adapter information is loaded in paginfo
 		        // but Directories is empty
-                if (m_instanceDataInfo.Directory != "" && (m_instanceDataInfo.Directories != null))
+                if (m_instanceDataInfo.Directory != "" && (m_instanceDataInfo.Directories != null) && m_instanceDataInfo.Directories.Length > 0)
                 {
                     m_instanceDataInfo.Directory = m_instanceDataInfo.Directories[0]; // set the default store driving data directory to store the file in
                 }
@@ -595,7 +595,7 @@ namespace Agilent.TMAdapters.Services.Data
 
                 GetFilenameAndTableIdent(identifier, out filename, out tableident);
 
-                if (!File.Exists(filename) && !filename.StartsWith(DataAdapter.FileResourceIdentifier))
+                if (!File.Exists(filename) && (filename == null || !filename.StartsWith(DataAdapter.FileResourceIdentifier)))
                 {
                     Trace.WriteLineIf(TmTraceSwitch.DataSwitch.TraceInfo3,
                                         new TmTraceEntry(requestor, TmTraceSwitch.DataSwitch, TmTraceLevel.Verbose,
@@ -1275,11 +1275,11 @@ namespace Agilent.TMAdapters.Services.Data
                     catch (TMF.TmException tme)
                     {
                         tme.AddContext(string.Format("error parsing header in driving data file '{0}' - ", fileName));
-                        throw;
+                        Trace.WriteLineIf(TmTraceSwitch.DataSwitch.TraceInfo, new TmTraceEntry(this, TmTraceSwitch.DataSwitch, TmTraceLevel.Error, tme, "  Error reading header - file skipped."));
                     }
                     catch (Exception ex)
                     {
-                        throw new TMF.TmException(string.Format("error header in parsing driving data file '{0}' - ", fileName), ex);
+                        Trace.WriteLineIf(TmTraceSwitch.DataSwitch.TraceInfo, new TmTraceEntry(this, TmTraceSwitch.DataSwitch, TmTraceLevel.Error, new TMF.TmException(string.Format("error header in parsing driving data file '{0}' - ", fileName), ex), "  Error reading header - file skipped."));
                     }
                     finally
                     {
@@ -1322,11 +1322,11 @@ namespace Agilent.TMAdapters.Services.Data
                     catch (TMF.TmException tme)
                     {
                         tme.AddContext(string.Format("error parsing header in driving data file '{0}' - ", fileName));
-                        throw;
+                        Trace.WriteLineIf(TmTraceSwitch.DataSwitch.TraceInfo, new TmTraceEntry(this, TmTraceSwitch.DataSwitch, TmTraceLevel.Error, tme, "  Error reading header - file skipped."));
                     }
                     catch (Exception ex)
                     {
-                        throw new TMF.TmException(string.Format("error header in parsing driving data file '{0}' - ", fileName), ex);
+                        Trace.WriteLineIf(TmTraceSwitch.DataSwitch.TraceInfo, new TmTraceEntry(this, TmTraceSwitch.DataSwitch, TmTraceLevel.Error, new TMF.TmException(string.Format("error header in parsing driving data file '{0}' - ", fileName), ex), "  Error reading header - file skipped."));
                     }
                     finally
                     {

@@ -7,6 +7,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Reflection;
 using System.Reflection.Emit;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Soap;
 using Agilent.TMDeveloper.ComponentModel;
 using Agilent.TMDeveloper.ComponentModel.Data;
@@ -449,7 +450,7 @@ namespace Agilent.TMAdapters.Services.Data
 					((TmDataComponent)data).FixedValues.GetProperties();
 				PropertyDescriptorCollection allProps = MergeProperties(standardProps, fixedProps);
 
-				ManufacturerInformation mfrInfo = new ManufacturerInformation();
+				ManufacturerInformation mfrInfo = null;
 				EnvironmentalConditions envConditions = new EnvironmentalConditions();
 				Func<string, string, bool> processor = null;
 				if (this.Version == TmDataComponentSerializerVersion.Version_2_0
@@ -459,17 +460,17 @@ namespace Agilent.TMAdapters.Services.Data
 					{
 						if (name == "Manufacturer")
 						{
-							mfrInfo = mfrInfo.SetManufacturer(value);
+							mfrInfo = (mfrInfo ?? new ManufacturerInformation()).SetManufacturer(value);
 							return true;
 						}
 						else if (name == "Model")
 						{
-							mfrInfo = mfrInfo.SetModel(value);
+							mfrInfo = (mfrInfo ?? new ManufacturerInformation()).SetModel(value);
 							return true;
 						}
 						else if (name == "Serial")
 						{
-							mfrInfo = mfrInfo.SetSerial(value);
+							mfrInfo = (mfrInfo ?? new ManufacturerInformation()).SetSerial(value);
 							return true;
 						}
 						else if (new List<string>() { "Temperature", "RelativeHumidity", "AtmosphericPressure" }.Contains(name))
@@ -517,7 +518,8 @@ namespace Agilent.TMAdapters.Services.Data
 					&& data is CalibrationData)
 				{
 					((CalibrationData)data).EnvironmentalConditions = envConditions;
-					((CalibrationData)data).SubjectOfCalibration = mfrInfo.ToString();
+					if (mfrInfo != null)
+						((CalibrationData)data).SubjectOfCalibration = mfrInfo.ToString();
 				}
 			}
 
@@ -686,6 +688,7 @@ namespace Agilent.TMAdapters.Services.Data
 			if (property != null)
 			{
 				SoapFormatter formatter = new SoapFormatter();
+				formatter.Binder = new PropertyTypeBinder(property.PropertyType);
 				MemoryStream stream = new MemoryStream();
 				StreamWriter writer = new StreamWriter(stream);
 				writer.Write(stringValue);
@@ -788,6 +791,43 @@ namespace Agilent.TMAdapters.Services.Data
 			}
 			else
 				throw new DataComponentSerializationException("Unknown custom type property");
+		}
+
+		/// <summary>
+		/// Binds only the types that a property's soap stream can hold: the property type and the types
+		/// of its serializable fields, so that a data file can't create objects of any other type.
+		/// </summary>
+		private class PropertyTypeBinder : SerializationBinder
+		{
+			private readonly List<Type> m_types = new List<Type>();
+
+			public PropertyTypeBinder(Type propertyType)
+			{
+				Add(propertyType);
+			}
+
+			private void Add(Type type)
+			{
+				if ((type == null) || m_types.Contains(type))
+					return;
+
+				m_types.Add(type);
+				Add(type.GetElementType());
+				for (Type t = type; t != null; t = t.BaseType)
+					foreach (FieldInfo field in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+						if (!field.IsNotSerialized)
+							Add(field.FieldType);
+			}
+
+			public override Type BindToType(string assemblyName, string typeName)
+			{
+				string assembly = new AssemblyName(assemblyName).Name;
+				Type type = m_types.Find(delegate(Type t) { return (t.FullName == typeName) && (t.Assembly.GetName().Name == assembly); });
+				if (type == null)
+					throw new SerializationException(string.Format("The type '{0}, {1}' can't be read from a soap stream of this property.", typeName, assemblyName));
+
+				return type;
+			}
 		}
 	}
 }

@@ -375,7 +375,7 @@ namespace Agilent.TMAdapters.Services.Data
                     line.Append(s_WriteSeparator);
                 }
 
-                if (fields[i].IndexOfAny(new[] { '\'', '"', ',', ' ' }) == -1)
+                if (fields[i].IndexOfAny(new[] { '\'', '"', ',', ' ', '\r', '\n' }) == -1)
                 {
                     line.Append(fields[i]);
                 }
@@ -736,7 +736,7 @@ namespace Agilent.TMAdapters.Services.Data
             PropertyDescriptorCollection pdsStandard = data.GetStandardProperties();
             PropertyDescriptorCollection properties = this.MergeProperties(pdsFixed, pdsStandard);
 
-            ManufacturerInformation manufacturerInformation = new ManufacturerInformation();
+            ManufacturerInformation manufacturerInformation = null;
             EnvironmentalConditions environmentalConditions = new EnvironmentalConditions();
 
             while (this.ReadLine(reader, ref lineNumber))
@@ -762,13 +762,13 @@ namespace Agilent.TMAdapters.Services.Data
                         switch (firstCol)
                         {
                             case "manufacturer":
-                                manufacturerInformation = manufacturerInformation.SetManufacturer(value);
+                                manufacturerInformation = (manufacturerInformation ?? new ManufacturerInformation()).SetManufacturer(value);
                                 break;
                             case "model":
-                                manufacturerInformation = manufacturerInformation.SetModel(value);
+                                manufacturerInformation = (manufacturerInformation ?? new ManufacturerInformation()).SetModel(value);
                                 break;
                             case "serial":
-                                manufacturerInformation = manufacturerInformation.SetSerial(value);
+                                manufacturerInformation = (manufacturerInformation ?? new ManufacturerInformation()).SetSerial(value);
                                 break;
                         }
                     }
@@ -809,7 +809,10 @@ namespace Agilent.TMAdapters.Services.Data
                     && data is CalibrationData)
             {
                 ((CalibrationData)data).EnvironmentalConditions = environmentalConditions;
-                ((CalibrationData)data).SubjectOfCalibration = manufacturerInformation.ToString();
+                if (manufacturerInformation != null)
+                {
+                    ((CalibrationData)data).SubjectOfCalibration = manufacturerInformation.ToString();
+                }
             }
         }
 

@@ -240,10 +240,11 @@ namespace Agilent.TMAdapters.Services.Data
         /// <returns>Partial AQN.</returns>
         public static string GetPartialAqn(string aqn)
         {
-            string[] aqnparts = aqn.Split(',');
+            int typeEnd = aqn.LastIndexOf(']') + 1;
+            string[] aqnparts = aqn.Substring(typeEnd).Split(',');
             if (aqnparts.Length >= 2)
             {
-                return aqnparts[0] + ", " + aqnparts[1];
+                return aqn.Substring(0, typeEnd) + aqnparts[0] + ", " + aqnparts[1].Trim();
             }
 
             return aqn;
