@@ -2238,17 +2238,17 @@ namespace Agilent.TMAdapters.Services.Station
                 ConnectionModule[] connModules;
                 Path[] connPaths = ConnectionStateStore.GetRemovedPaths(out connModules);
 
-                int texts = 0;
+                int count = 0;
                 if (connPaths != null)
                 {
                     foreach (Path connPath in connPaths)
                     {
-                        if (connModules[texts] != null)
+                        if (connModules[count] != null)
                         {
-                            connModules[texts].SetStatus(ConnectionStatus.NotConnected,
+                            connModules[count].SetStatus(ConnectionStatus.NotConnected,
                                                          connPath, 0);
                         }
-                        texts++;
+                        count++;
                     }
                 }
 
@@ -2268,22 +2268,22 @@ namespace Agilent.TMAdapters.Services.Station
                 {
                     if (connPaths != null)
                     {
-                        texts = 0;
+                        count = 0;
                         foreach (Path connPath in connPaths)
                         {
-                            if (connModules[texts] != null)
+                            if (connModules[count] != null)
                             {
                                 if (wasFailure)
                                 {
-                                    if (connModules[texts].Status == ConnectionStatus.Failed)
+                                    if (connModules[count].Status == ConnectionStatus.Failed)
                                     {
                                         if (m_baseConnectionProvider.ConnectionPromptDialogController.ConnectionIgnored)
                                         {
-                                            connModules[texts].SetStatus(ConnectionStatus.NotConnectedIgnored, connPath, this.ConnectionStateStore.RetryCount);
+                                            connModules[count].SetStatus(ConnectionStatus.NotConnectedIgnored, connPath, this.ConnectionStateStore.RetryCount);
                                         }
                                         else
                                         {
-                                            connModules[texts].SetStatus(ConnectionStatus.Connected, connPath, this.ConnectionStateStore.RetryCount);
+                                            connModules[count].SetStatus(ConnectionStatus.Connected, connPath, this.ConnectionStateStore.RetryCount);
                                         }
                                     }
                                     else
@@ -2294,11 +2294,11 @@ namespace Agilent.TMAdapters.Services.Station
                                         {
                                             if (m_baseConnectionProvider.ConnectionPromptDialogController.ConnectionIgnored)
                                             {
-                                                connModules[texts].SetStatus(ConnectionStatus.NotConnectedIgnored, connPath, this.ConnectionStateStore.RetryCount);
+                                                connModules[count].SetStatus(ConnectionStatus.NotConnectedIgnored, connPath, this.ConnectionStateStore.RetryCount);
                                             }
                                             else
                                             {
-                                                connModules[texts].SetStatus(ConnectionStatus.Connected, connPath, this.ConnectionStateStore.RetryCount);
+                                                connModules[count].SetStatus(ConnectionStatus.Connected, connPath, this.ConnectionStateStore.RetryCount);
                                             }
                                         }
                                     }
@@ -2307,15 +2307,15 @@ namespace Agilent.TMAdapters.Services.Station
                                 {
                                     if (m_baseConnectionProvider.ConnectionPromptDialogController.ConnectionIgnored)
                                     {
-                                        connModules[texts].SetStatus(ConnectionStatus.NotConnectedIgnored, connPath, this.ConnectionStateStore.RetryCount);
+                                        connModules[count].SetStatus(ConnectionStatus.NotConnectedIgnored, connPath, this.ConnectionStateStore.RetryCount);
                                     }
                                     else
                                     {
-                                        connModules[texts].SetStatus(ConnectionStatus.Connected, connPath, this.ConnectionStateStore.RetryCount);
+                                        connModules[count].SetStatus(ConnectionStatus.Connected, connPath, this.ConnectionStateStore.RetryCount);
                                     }
                                 }
                             }
-                            texts++;
+                            count++;
                         }
                     }
                     if (wasFailure && failed && m_connectionFailed)
@@ -2407,20 +2407,20 @@ namespace Agilent.TMAdapters.Services.Station
                 Path[] connPaths = ConnectionStateStore.GetCurrentActionPaths(out connModules);
                 if (connPaths != null)
                 {
-                    int texts = 0;
+                    int count = 0;
                     foreach (Path path in connPaths)
                     {
                         if (ReferenceEquals(path, connPath))
                         {
-                            texts++;
+                            count++;
                         }
                         else
                         {
-                            if (connModules[texts] != null)
+                            if (connModules[count] != null)
                             {
-                                connModules[texts].SetStatus(ConnectionStatus.Failed, path, 0);
+                                connModules[count].SetStatus(ConnectionStatus.Failed, path, 0);
                             }
-                            texts++;
+                            count++;
                         }
                     }
                 }
