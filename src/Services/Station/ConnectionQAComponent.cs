@@ -39,7 +39,7 @@ namespace Agilent.TMAdapters.Services.Station {
         private bool m_reportTestConnectionState = true;
 
         private ReportSwitch m_reportSwitch = ReportSwitch.All;
-        private int n;
+        private int tempHtmlFileCount;
         private IConnectionQAProvider provider;
         private XmlDocument reportXmlDom;
 
@@ -913,8 +913,8 @@ namespace Agilent.TMAdapters.Services.Station {
                     string text = File.ReadAllText(fileName);
                     string instFileName = System.IO.Path.GetFullPath(
                         System.IO.Path.Combine(
-                            System.IO.Path.GetDirectoryName(fileName), "TempHtml" + this.n + ".htm"));
-                    this.n++;
+                            System.IO.Path.GetDirectoryName(fileName), "TempHtml" + this.tempHtmlFileCount + ".htm"));
+                    this.tempHtmlFileCount++;
                     TextWriter wr = new StreamWriter(instFileName);
                     try {
                         wr.Write(
