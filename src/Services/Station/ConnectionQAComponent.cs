@@ -869,8 +869,8 @@ namespace Agilent.TMAdapters.Services.Station {
                                 }
                             }
                             var dPrompt = new Prompt(
-                                PromptKind.Static, (fP as PromptInfo).IsHtml, (fP as PromptInfo).HtmlFile,
-                                (fP as PromptInfo).GraphicFile, (fP as PromptInfo).Text);
+                                PromptKind.Static, fP.IsHtml, fP.HtmlFile,
+                                fP.GraphicFile, fP.Text);
                             this.WritePromptElement(dPrompt, ref filteredPromptElement, name, optionalExistance, state, v);
                         }
                         return;
