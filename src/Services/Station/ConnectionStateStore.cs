@@ -652,18 +652,18 @@ namespace Agilent.TMAdapters.Services.Station
             ConnectionPointCollection points)
         {
             ConnectionPointCollection retVal = new ConnectionPointCollection();
-            IResourceNameService serviceProvider =
+            IResourceNameService resourceNameService =
                 Agilent.TMFramework.ComponentModel.Utility.TmDefaultServiceProvider.GetService<IResourceNameService>(requestor);
 
-            if (serviceProvider == null)
+            if (resourceNameService == null)
             {
                 return points;
             }
 
             foreach (ConnectionPoint cp in points)
             {
-                string point1Name = serviceProvider.Resolve(ResourceKind.ConnectionObject, requestor, cp.Point1.AssetName);
-                string point2Name = serviceProvider.Resolve(ResourceKind.ConnectionObject, requestor, cp.Point2.AssetName);
+                string point1Name = resourceNameService.Resolve(ResourceKind.ConnectionObject, requestor, cp.Point1.AssetName);
+                string point2Name = resourceNameService.Resolve(ResourceKind.ConnectionObject, requestor, cp.Point2.AssetName);
                 retVal.Add(new ConnectionPoint(new PathEnd(point1Name, cp.Point1.PortName), new PathEnd(point2Name, cp.Point2.PortName), cp.IsManual));
             }
 
