@@ -66,10 +66,10 @@ namespace Agilent.TMAdapters.Services.Station
 
             // Deserialize Exclusive Path Nodes
             IList exclusiveList = FindNodes(doc.DocumentElement, "ExclusiveConnectionPaths");
-			foreach (XmlNode exclusiveList1 in exclusiveList)
+			foreach (XmlNode exclusiveNode in exclusiveList)
 			{
 				ExclusivePaths exclusivePaths = DeserializeObject(manager, typeof(ExclusivePaths), 
-					exclusiveList1) as ExclusivePaths;
+					exclusiveNode) as ExclusivePaths;
 			}
 
 			return true;
