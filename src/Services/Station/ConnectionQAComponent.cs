@@ -39,7 +39,7 @@ namespace Agilent.TMAdapters.Services.Station {
         private bool m_reportTestConnectionState = true;
 
         private ReportSwitch m_reportSwitch = ReportSwitch.All;
-        private int n;
+        private int tempHtmlFileCount;
         private IConnectionQAProvider provider;
         private XmlDocument reportXmlDom;
 
@@ -869,8 +869,8 @@ namespace Agilent.TMAdapters.Services.Station {
                                 }
                             }
                             var dPrompt = new Prompt(
-                                PromptKind.Static, (fP as PromptInfo).IsHtml, (fP as PromptInfo).HtmlFile,
-                                (fP as PromptInfo).GraphicFile, (fP as PromptInfo).Text);
+                                PromptKind.Static, fP.IsHtml, fP.HtmlFile,
+                                fP.GraphicFile, fP.Text);
                             this.WritePromptElement(dPrompt, ref filteredPromptElement, name, optionalExistance, state, v);
                         }
                         return;
@@ -913,8 +913,8 @@ namespace Agilent.TMAdapters.Services.Station {
                     string text = File.ReadAllText(fileName);
                     string instFileName = System.IO.Path.GetFullPath(
                         System.IO.Path.Combine(
-                            System.IO.Path.GetDirectoryName(fileName), "TempHtml" + this.n + ".htm"));
-                    this.n++;
+                            System.IO.Path.GetDirectoryName(fileName), "TempHtml" + this.tempHtmlFileCount + ".htm"));
+                    this.tempHtmlFileCount++;
                     TextWriter wr = new StreamWriter(instFileName);
                     try {
                         wr.Write(
