@@ -1059,13 +1059,13 @@ namespace Agilent.TMAdapters.Services.Data
                     requestor = data; // by key: look in the data type's assemblies
                 path = path.Remove(0, FileResourceIdentifier.Length);
                 Stream fileStream = requestor.GetType().Assembly.GetManifestResourceStream(path);
-                Type envireZoneType = requestor.GetType();
+                Type requestorType = requestor.GetType();
                 while (fileStream == null)
                 {
-                    if (envireZoneType.BaseType == null)
+                    if (requestorType.BaseType == null)
                         break;
-                    fileStream = envireZoneType.BaseType.Assembly.GetManifestResourceStream(path);
-                    envireZoneType = envireZoneType.BaseType;
+                    fileStream = requestorType.BaseType.Assembly.GetManifestResourceStream(path);
+                    requestorType = requestorType.BaseType;
                 }
                 if (fileStream == null)
                 {
