@@ -533,8 +533,8 @@ namespace Agilent.TMAdapters.Services.Data
                 return false;
 
             string filename = ResolveIdentifier(requestor, identifier);
-            string s_fn = System.IO.Path.Combine(GetDirectory(), filename) + GetExtension();
-            SetDataByKey(s_fn, data);
+            string path = System.IO.Path.Combine(GetDirectory(), filename) + GetExtension();
+            SetDataByKey(path, data);
             return true;
         }
 
