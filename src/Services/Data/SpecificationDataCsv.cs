@@ -1503,8 +1503,8 @@ namespace Agilent.TMAdapters.Services.Data
 					if (match.Groups.Count == 3 && match.Groups[2].Value != "")
 					{
 						SiPrefix prefix;
-						string odd_units;
-						if (unitsHandler.ParseUnits(m_adapterServiceProvider, match.Groups[2].Value, out prefix, out odd_units, true, true))
+						string units;
+						if (unitsHandler.ParseUnits(m_adapterServiceProvider, match.Groups[2].Value, out prefix, out units, true, true))
 						{
 							value = (int) Math.Floor(value*Math.Pow(10.0d, prefix.Value));
 						}
@@ -1537,8 +1537,8 @@ namespace Agilent.TMAdapters.Services.Data
 						if (match.Groups.Count == 3 && match.Groups[2].Value != "")
 						{
 							SiPrefix prefix;
-							string odd_units;
-							if (unitsHandler.ParseUnits(m_adapterServiceProvider, match.Groups[2].Value, out prefix, out odd_units, true, true))
+							string units;
+							if (unitsHandler.ParseUnits(m_adapterServiceProvider, match.Groups[2].Value, out prefix, out units, true, true))
 							{
 								value *= Math.Pow(10.0d, prefix.Value);
 							}
