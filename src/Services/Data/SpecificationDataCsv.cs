@@ -333,8 +333,8 @@ namespace Agilent.TMAdapters.Services.Data
 
 			private void StoreFixedValuesDataTable(TmDataComponent data, string tablename)
 			{
-				var item = data.FixedValues.GetProperties();
-				if (item.Count == 0)
+				var properties = data.FixedValues.GetProperties();
+				if (properties.Count == 0)
 				{
 					return;
 				}
@@ -349,7 +349,7 @@ namespace Agilent.TMAdapters.Services.Data
 				}
 				m_textWriter.WriteLine("IsModel(\".*\")");
 
-				foreach (PropertyDescriptor propertyDescriptor in item)
+				foreach (PropertyDescriptor propertyDescriptor in properties)
 				{
 					object val = null;
 					try
