@@ -333,8 +333,8 @@ namespace Agilent.TMAdapters.Services.Data
 
 			private void StoreFixedValuesDataTable(TmDataComponent data, string tablename)
 			{
-				var item = data.FixedValues.GetProperties();
-				if (item.Count == 0)
+				var properties = data.FixedValues.GetProperties();
+				if (properties.Count == 0)
 				{
 					return;
 				}
@@ -349,7 +349,7 @@ namespace Agilent.TMAdapters.Services.Data
 				}
 				m_textWriter.WriteLine("IsModel(\".*\")");
 
-				foreach (PropertyDescriptor propertyDescriptor in item)
+				foreach (PropertyDescriptor propertyDescriptor in properties)
 				{
 					object val = null;
 					try
@@ -1503,8 +1503,8 @@ namespace Agilent.TMAdapters.Services.Data
 					if (match.Groups.Count == 3 && match.Groups[2].Value != "")
 					{
 						SiPrefix prefix;
-						string odd_units;
-						if (unitsHandler.ParseUnits(m_adapterServiceProvider, match.Groups[2].Value, out prefix, out odd_units, true, true))
+						string units;
+						if (unitsHandler.ParseUnits(m_adapterServiceProvider, match.Groups[2].Value, out prefix, out units, true, true))
 						{
 							value = (int) Math.Floor(value*Math.Pow(10.0d, prefix.Value));
 						}
@@ -1537,8 +1537,8 @@ namespace Agilent.TMAdapters.Services.Data
 						if (match.Groups.Count == 3 && match.Groups[2].Value != "")
 						{
 							SiPrefix prefix;
-							string odd_units;
-							if (unitsHandler.ParseUnits(m_adapterServiceProvider, match.Groups[2].Value, out prefix, out odd_units, true, true))
+							string units;
+							if (unitsHandler.ParseUnits(m_adapterServiceProvider, match.Groups[2].Value, out prefix, out units, true, true))
 							{
 								value *= Math.Pow(10.0d, prefix.Value);
 							}
