@@ -1069,14 +1069,14 @@ namespace Agilent.TMAdapters.Services.Data
 
             if (isactualfile && dataKey.LastIndexOf(s_extension_csv + ":") != -1)
             {
-                string[] tokenis = dataKey.Split(':');
+                string[] tokens = dataKey.Split(':');
                 // the pattern here is fairly strict - there needs to be only 1 each of :filename.ext: i.e. two :'s in the string and it needs to be in the right place
                 // after someone puts the : for some unknown reason, look for something that ends with the file extension.
-                for (int i = 0; i < tokenis.Length; i++)
+                for (int i = 0; i < tokens.Length; i++)
                 {
-                    if (tokenis[i].IndexOf(s_extension_csv) != -1)
+                    if (tokens[i].IndexOf(s_extension_csv) != -1)
                     {
-                        tableIdent = tokenis[i + 1];
+                        tableIdent = tokens[i + 1];
                     }
                 }
                 // now have the file name and the ident, so reconstruct the filename without the trailing table identifier
