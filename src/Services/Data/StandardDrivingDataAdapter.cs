@@ -1224,10 +1224,8 @@ namespace Agilent.TMAdapters.Services.Data
         private DrivingDataHeaderInfo[] LoadHeaders(string[] filenames)
         {
             ArrayList headers = new ArrayList();
-            foreach (string fileInfo in filenames)
+            foreach (string fileName in filenames)
             {
-                string fileName = fileInfo;
-
                 // read the file and try to locate the Driving_Data or Specification_Data section
                 StreamReader SR = GetFile(fileName);
 
