@@ -185,8 +185,7 @@ namespace Agilent.TMAdapters.Services.Data
                 // Strip it off.
                 versionLine = versionLine.TrimEnd(',', ' '); 
 
-                TmDataComponentSerializerVersion foo = this.CheckHeaderVersion(versionLine);
-                this.Version = foo;
+                this.Version = this.CheckHeaderVersion(versionLine);
 
                 typeAqn = this.ReadLine(csvFile, ref lineNumber);
                 typeAqn = typeAqn.TrimEnd(',', ' ');
@@ -287,8 +286,7 @@ namespace Agilent.TMAdapters.Services.Data
                 // Strip it off.
                 versionLine = versionLine.TrimEnd(',', ' ');
 
-                TmDataComponentSerializerVersion v = this.CheckHeaderVersion(versionLine);
-                this.Version = v;
+                this.Version = this.CheckHeaderVersion(versionLine);
 
                 // Skip second line.
                 if (this.Version == TmDataComponentSerializerVersion.Version_1_1)
