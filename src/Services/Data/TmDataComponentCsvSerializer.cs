@@ -536,7 +536,7 @@ namespace Agilent.TMAdapters.Services.Data
                 return;
             }
 
-            ArrayList location = new ArrayList();
+            ArrayList fields = new ArrayList();
 
             csv.WriteLine("Table");
             if (data.Columns.Count > 0)
@@ -544,10 +544,10 @@ namespace Agilent.TMAdapters.Services.Data
                 PropertyDescriptorCollection pdc = data.Columns.GetProperties();
                 foreach (PropertyDescriptor pd in pdc)
                 {
-                    location.Add(pd.Name);
+                    fields.Add(pd.Name);
                 }
 
-                this.WriteLine(csv, (string[])location.ToArray(typeof(string)));
+                this.WriteLine(csv, (string[])fields.ToArray(typeof(string)));
                 IEnumerable rows = data;
                 if (rows is DrivingData)
                 {
@@ -556,7 +556,7 @@ namespace Agilent.TMAdapters.Services.Data
 
                 foreach (TmDataComponent.Row row in rows)
                 {
-                    location.Clear();
+                    fields.Clear();
                     foreach (PropertyDescriptor pd in pdc)
                     {
                         object val = null;
@@ -569,10 +569,10 @@ namespace Agilent.TMAdapters.Services.Data
                         }
 
                         string converted = this.ConvertToString(val, pd);
-                        location.Add(converted);
+                        fields.Add(converted);
                     }
 
-                    this.WriteLine(csv, (string[])location.ToArray(typeof(string)));
+                    this.WriteLine(csv, (string[])fields.ToArray(typeof(string)));
                 }
             }
         }
