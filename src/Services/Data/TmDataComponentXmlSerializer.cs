@@ -747,19 +747,19 @@ namespace Agilent.TMAdapters.Services.Data
 					xreader.ReadEndElement();
 
 				// AtmosphericPressure
-				bool atmospheresPresent = xreader.IsEmptyElement;
+				bool atmosphericPressureEmpty = xreader.IsEmptyElement;
 				xreader.ReadStartElement("AtmosphericPressure");
-				EnvironmentalCondition atmosphericPressure = (atmospheresPresent ? EnvironmentalCondition.NaN :
+				EnvironmentalCondition atmosphericPressure = (atmosphericPressureEmpty ? EnvironmentalCondition.NaN :
 					(EnvironmentalCondition)converter.ConvertFromInvariantString(xreader.ReadString().Trim()));
-				if (atmospheresPresent == false)
+				if (atmosphericPressureEmpty == false)
 					xreader.ReadEndElement();
 
 				// Humidity
-				bool humidityPercentPresent = xreader.IsEmptyElement;
+				bool humidityPercentEmpty = xreader.IsEmptyElement;
 				xreader.ReadStartElement("RelativeHumidity");
-				EnvironmentalCondition humidityPercent = (humidityPercentPresent ? EnvironmentalCondition.NaN :
+				EnvironmentalCondition humidityPercent = (humidityPercentEmpty ? EnvironmentalCondition.NaN :
 					(EnvironmentalCondition)converter.ConvertFromInvariantString(xreader.ReadString().Trim()));
-				if (humidityPercentPresent == false)
+				if (humidityPercentEmpty == false)
 					xreader.ReadEndElement();
 
 				// LineFrequency (optional)
