@@ -335,9 +335,9 @@ namespace Agilent.TMAdapters.Services.Data
                 }
 			}
 
-			if (result.Length > this.MaxFilenameLength - 5)
+			if (result.Length > this.MaxFilenameLength - s_SpaceForRandomSuffix)
 			{
-				result = result.Substring(0, MaxFilenameLength - 5);
+				result = result.Substring(0, MaxFilenameLength - s_SpaceForRandomSuffix);
 			}
 
 			return result;
