@@ -138,10 +138,7 @@ namespace Agilent.TMAdapters.Services.Data
                 throw new ArgumentNullException("path");
             }
 
-            StreamWriter newWriter = null;
-            newWriter = new StreamWriter(path, false, System.Text.Encoding.UTF8);
-
-            return newWriter;
+            return new StreamWriter(path, false, System.Text.Encoding.UTF8);
         }
 
         /// <summary>
