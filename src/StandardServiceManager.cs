@@ -63,8 +63,7 @@ namespace Agilent.TMDeveloper.ComponentModel
         {
             get
             {
-                CalibrationDataFileSystemAdapter a = this.CalibrationDataManager.Adapters["FileSystemAdapter"] as CalibrationDataFileSystemAdapter;
-                return a;
+                return this.CalibrationDataManager.Adapters["FileSystemAdapter"] as CalibrationDataFileSystemAdapter;
             }
         }
         #endregion
@@ -125,8 +124,7 @@ namespace Agilent.TMDeveloper.ComponentModel
             get
             {
 
-                ResourceNameXmlFileAdapter a = this.ResourceNameManager.Adapters["XmlFileAdapter"] as ResourceNameXmlFileAdapter;
-                return a;
+                return this.ResourceNameManager.Adapters["XmlFileAdapter"] as ResourceNameXmlFileAdapter;
             }
         }
         #endregion
