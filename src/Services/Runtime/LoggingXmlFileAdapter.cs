@@ -91,8 +91,6 @@ namespace Agilent.TMAdapters.Services.Runtime
 
                     ++m_numberOfEntriesSinceLastFlush;
 
-                    TimeSpan timeSinceLastFlush = DateTime.Now.Subtract(this.m_lastFlushTime);
-
                     // In case the timer isn't firing, ensure that the file is flushed
                     if (m_numberOfEntriesSinceLastFlush >= m_numberOfEntriesThreshold)
                     {
