@@ -1023,7 +1023,7 @@ namespace Agilent.TMAdapters.Services.Station
                     ITmComponent moduleWithInterface = module as ITmComponent;
                     if (moduleWithInterface != null)
                     {
-                        if (Agilent.TMFramework.ComponentModel.StateMachine.State.CanTransitionTo(moduleWithInterface, Agilent.TMFramework.ComponentModel.StateMachine.State.Cleared))
+                        if (Agilent.TMFramework.ComponentModel.StateMachine.State.CanTransitionTo(moduleWithInterface, 300))
                         {
                             ((ITmComponent)module).Clear();
                         }
