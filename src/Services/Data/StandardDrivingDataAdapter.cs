@@ -679,7 +679,7 @@ namespace Agilent.TMAdapters.Services.Data
         private object LoadData(Object requestor, String filenameWithPath, string tableIdent, Type type, bool validateData)
         {
             TmDataComponent data = null;
-            StreamReader StringReader = null;
+            StreamReader reader = null;
 
             // is this an embedded resource or a file?
             if (filenameWithPath.StartsWith(DataAdapter.FileResourceIdentifier))
@@ -704,15 +704,15 @@ namespace Agilent.TMAdapters.Services.Data
 
                 if (resourceStream != null)
                 {
-                    StringReader = new System.IO.StreamReader(resourceStream);
+                    reader = new System.IO.StreamReader(resourceStream);
                 }
             }
             else
             {
-                StringReader = GetFile(filenameWithPath);
+                reader = GetFile(filenameWithPath);
             }
 
-            if (StringReader == null)
+            if (reader == null)
             {
                 Trace.WriteLineIf(TmTraceSwitch.DataSwitch.TraceInfo3,
                                     new TmTraceEntry(requestor, TmTraceSwitch.DataSwitch, TmTraceLevel.Verbose,
@@ -731,7 +731,7 @@ namespace Agilent.TMAdapters.Services.Data
             {
                 var dd = new SpecificationDataCsv();
                 dd.AdapterServiceProvider = this.Site;
-                dd.TextReader = StringReader;
+                dd.TextReader = reader;
                 dd.TableIdentExpr = tableIdent;
                 dd.EmptyFieldHandling = m_EmptyFieldHandling;
                 dd.ValidateAllTables = validateData;
@@ -753,14 +753,14 @@ namespace Agilent.TMAdapters.Services.Data
                 }
                 finally
                 {
-                    StringReader.Close();
+                    reader.Close();
                 }
             }
             else
             {
                 var dd = new DrivingDataCsv();
                 dd.AdapterServiceProvider = this.Site;
-                dd.TextReader = StringReader;
+                dd.TextReader = reader;
                 dd.TableIdentExpr = tableIdent;
                 dd.EmptyFieldHandling = m_EmptyFieldHandling;
                 dd.ValidateAllTables = validateData;
@@ -782,7 +782,7 @@ namespace Agilent.TMAdapters.Services.Data
                 }
                 finally
                 {
-                    StringReader.Close();
+                    reader.Close();
                 }
             }
             return data;
