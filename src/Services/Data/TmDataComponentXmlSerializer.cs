@@ -145,7 +145,7 @@ namespace Agilent.TMAdapters.Services.Data
 			}
 			catch (Exception exc)
 			{
-				Trace.WriteLineIf(TmTraceSwitch.DataSwitch.TraceInfo3, new TmTraceEntry(requestor, TmTraceSwitch.DataSwitch, TmTraceLevel.Four, exc, "  Error reading header - file skipped."));
+				Trace.WriteLineIf(TmTraceSwitch.DataSwitch.TraceInfo3, new TmTraceEntry(requestor, TmTraceSwitch.DataSwitch, TmTraceLevel.Info3, exc, "  Error reading header - file skipped."));
 				return false;
 			}
 			finally

@@ -11,7 +11,6 @@ namespace Agilent.TMDeveloper.ComponentModel
         Status,
         Info,
         Info3,
-        Four,
         Verbose
     }
 
